@@ -1,0 +1,16 @@
+namespace Restaurant.Infrastructure;
+
+public sealed record YandexOfferRequest(
+    Guid OrderId,
+    YandexDestination Destination);
+
+/// <summary>
+/// Latitude precedes Longitude positionally; no field is validated or range-checked here.
+/// </summary>
+public sealed record YandexDestination(
+    string Name,
+    string Phone,
+    string Address,
+    string City,
+    double Latitude,
+    double Longitude);
