@@ -21,18 +21,18 @@ public sealed partial class AtolDto10FiscalRegistrar : IFiscalRegistrar, INonFis
         {
             using var c = Open();
             dynamic i = c.Driver;
-            i.Call("beginNonfiscalDocument");
+            Call(i, "beginNonfiscalDocument");
             foreach (var line in text.Replace("\r", "").Split('\n'))
             {
                 // Empty lines are sent as a single space so blank lines still advance the paper.
-                i.Set("LIBFPTR_PARAM_TEXT", string.IsNullOrEmpty(line) ? " " : line);
+                Set(i, "LIBFPTR_PARAM_TEXT", string.IsNullOrEmpty(line) ? " " : line);
                 // Word wrap is optional: a driver without this parameter throws
                 // InvalidOperationException, which is ignored so the line still prints unwrapped.
-                try { i.Set("LIBFPTR_PARAM_TEXT_WRAP", i.Constant("LIBFPTR_TW_WORDS")); }
+                try { Set(i, "LIBFPTR_PARAM_TEXT_WRAP", Constant(i, "LIBFPTR_TW_WORDS")); }
                 catch (InvalidOperationException) { /* параметра у этого драйвера нет */ }
-                i.Call("printText");
+                Call(i, "printText");
             }
-            i.Call("endNonfiscalDocument");
+            Call(i, "endNonfiscalDocument");
             return null;
         }
         catch (Exception e) { return Friendly(e); }
@@ -57,9 +57,9 @@ public sealed partial class AtolDto10FiscalRegistrar : IFiscalRegistrar, INonFis
         {
             // Any failure after the gate is taken leaves the receipt state unknown, so the outcome
             // is reported as unconfirmed rather than failed.
-            return new FiscalResult(FiscalOutcome.Unknown, "992",
-                ErrorText: "РЕЗУЛЬТАТ ККТ НЕ ПОДТВЕРЖДЁН\n" + Friendly(e),
-                PrinterError: Friendly(e));
+            return new FiscalResult(FiscalOutcome.Unknown, "992", null, null, null, null, null, null, 0,
+                Slip: "РЕЗУЛЬТАТ ККТ НЕ ПОДТВЕРЖДЁН\n" + Friendly(e),
+                Error: Friendly(e));
         }
         finally { _gate.Release(); }
     }

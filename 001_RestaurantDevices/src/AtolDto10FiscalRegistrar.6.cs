@@ -7,7 +7,7 @@ public sealed partial class AtolDto10FiscalRegistrar : IFiscalRegistrar, INonFis
     private void Register(dynamic driver, FiscalRequest request)
     {
         Login(driver, request.CashierName, request.CashierInn);
-        Set(driver, "LIBFPTR_PARAM_RECEIPT_TYPE", Constant(driver, request.Operation == FiscalReceiptOperation.Sale ? "LIBFPTR_RT_SELL" : "LIBFPTR_RT_SELL_RETURN"));
+        Set(driver, "LIBFPTR_PARAM_RECEIPT_TYPE", Constant(driver, request.Operation == FiscalOperation.Sale ? "LIBFPTR_RT_SELL" : "LIBFPTR_RT_SELL_RETURN"));
         // Any tax system not listed, including values added later, is sent as patent.
         driver.setParam(1055, Constant(driver, request.TaxSystem switch
         {

@@ -42,7 +42,7 @@ public sealed partial class AtolDto10FiscalRegistrar : IFiscalRegistrar, INonFis
                 "АТОЛ не вернул обязательные реквизиты фискального документа");
         }
 
-        return new FiscalResult(FiscalOutcome.Close, "0", doc, sign, fn, shift, receipt, printedAt, 0,
+        return new FiscalResult(FiscalOutcome.Success, "0", doc, sign, fn, shift, receipt, printedAt, 0,
             string.Format("АТОЛ ДТО 10\n{0}\nИТОГО: {1} RUB\nКАССИР: {2}\nФН: {3}\nФД: {4}\nФПД: {5}\n{6:dd.MM.yyyy HH:mm}",
                 title, total, cashier ?? "—", fn ?? "—", doc?.ToString() ?? "—", sign ?? "—", printedAt),
             PaperPrinted: paperPrinted);

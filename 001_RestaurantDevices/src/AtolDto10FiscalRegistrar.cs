@@ -3,17 +3,14 @@ namespace Restaurant.Devices
     // Драйвер принтера АТОЛ.
     public sealed partial class AtolDto10FiscalRegistrar : IFiscalRegistrar, INonFiscalPrinter
     {
-        private AtolDto10Options _options;
-        private System.Func<object> _driverFactory;
-
         /// <summary>
         /// Options are stored as given; driverFactory may be null, so later driver creation must
         /// handle a missing factory.
         /// </summary>
         public AtolDto10FiscalRegistrar(AtolDto10Options options, System.Func<object> driverFactory = null)
         {
-            _options = options;
-            _driverFactory = driverFactory;
+            dt = this.options = options;
+            du = driverFactory;
         }
 
         /// <summary>
@@ -21,4 +18,7 @@ namespace Restaurant.Devices
         /// </summary>
         public string Kind => "atol-dto10";
     }
+
+    /// <summary>Настройки драйвера ДТО 10: ProgID COM-сервера, порт ККТ («COM3»), путь к fptr10.dll и пароль кассира.</summary>
+    public record AtolDto10Options(string ProgId, string? ComFile, string? LibraryPath, string? OperatorPassword, int TimeoutSeconds);
 }

@@ -15,6 +15,9 @@ public sealed record BankSoftware(string Kind,           // "double" | "gazelle"
                                   string ConfiguredPort, // the port IT runs on, straight from the ini
                                   string NetworkAddress);// host:port, for tcp:gazelle:<port>@<host>
 
+/// <summary>A COM port of the till; Family and FamilyLabel come from TerminalDiscoveryRules.Recognize, null when not recognised.</summary>
+public sealed record SerialPortInfo(string Port, string Name, string? Vid, string? Family, string? FamilyLabel);
+
 /// <summary>
 /// One finding of the check. Level is a plain string, so nothing limits it to the four listed
 /// values. FixFolder and FixPort stay null when the finding suggests no folder or port.

@@ -27,7 +27,7 @@ public sealed class ExternalCardTerminal : IPaymentTerminal
             "manual",
             Rrn: reference,
             AuthCode: null,
-            PrintedSlip: Slip(request, reference)));
+            Slip: Slip(request, reference)));
     }
 
     /// <summary>Квитанция об оплате, подтверждённой кассиром.</summary>

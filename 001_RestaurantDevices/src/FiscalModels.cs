@@ -5,29 +5,16 @@ namespace Restaurant.Devices;
 /// переотправки, без учёта: промежуточность в очередь = <see cref="IKktClient"/>-адаптер +
 /// леджер у вызывающего кода. Та же Shared-Nothing-граница, что у купюроприёмника.
 /// </summary>
-public enum FiscalOutcome { Success, NoShift, Failure }
+public enum FiscalOutcome { Success, NoShift, Failure, Unknown, Rejected }
 
 /// <summary>Вид фискального чека. Зона ответственности — физический драйвер.</summary>
 public enum FiscalOperation { Sale, Refund }
 
 /// <summary>Система налогообложения — важна устройством при формировании тэгов чека.</summary>
-public enum TaxSystem { Osno, Usn, UsnMinusCost, Eshn, Patent, Npd }
+public enum TaxSystem { Osn, UsnIncome, UsnIncomeMinusExpense, Esn, Patent, Npd }
 
-/// <summary>Строка фискального чека: раздельно нормируемые сумма и начисление налога.</summary>
-public sealed record FiscalLine(
-    string Name,
-    long Quantity,
-    long PriceMinor,
-    long TotalMinor,
-    string VatLabel,
-    long VatMinor);
-
-/// <summary>
-/// Payment split into separate cash and card amounts. As a sealed record, two payments with equal
-/// amounts compare equal. The type itself sets no bound on either amount and does not tie their sum
-/// to the request's TotalMinor.
-/// </summary>
-public sealed record FiscalPayment(long Cash, long Card);
+/// <summary>Ставка НДС строки чека.</summary>
+public enum VatRate { None, Vat0, Vat10, Vat20, Vat10Of110, Vat20Of120 }
 
 /// <summary>
 /// Запрос регистрации чека. <paramref name="ReceiptId"/> — корреляция один-к-одному с
@@ -42,7 +29,7 @@ public record FiscalRequest(
     long TotalMinor,
     TaxSystem TaxSystem,
     string CashierName,
-    string CashierInn,
+    string? CashierInn,
     string? CustomerContact = null,
     long? RefundOfFiscalDocument = null,
     string? SimulatorScenario = null);

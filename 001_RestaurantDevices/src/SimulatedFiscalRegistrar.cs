@@ -92,18 +92,18 @@ public sealed class SimulatedFiscalRegistrar : IFiscalRegistrar, INonFiscalPrint
         if (scenario == "reject")
             return new FiscalResult(
                 FiscalOutcome.Rejected, "137",
-                FiscalDocument: null, FiscalSign: null,
+                FiscalDocumentNumber: null, FiscalSign: null,
                 FiscalDriveNumber: Drive,
-                Shift: null, ReceiptInShift: null, RegisteredAt: null, ErrorCount: 0,
-                PrintedSlip: Slip("ОТКАЗ ККТ", request), ErrorMessage: "Смена превысила 24 часа");
+                ShiftNumber: null, ReceiptNumber: null, RegisteredAt: null, UnsentDocuments: 0,
+                Slip: Slip("ОТКАЗ ККТ", request), Error: "Смена превысила 24 часа");
 
         if (scenario == "unknown")
             return new FiscalResult(
                 FiscalOutcome.Unknown, "992",
-                FiscalDocument: null, FiscalSign: null,
+                FiscalDocumentNumber: null, FiscalSign: null,
                 FiscalDriveNumber: Drive,
-                Shift: null, ReceiptInShift: null, RegisteredAt: null, ErrorCount: 0,
-                PrintedSlip: Slip("НЕТ ОТВЕТА ОТ ККТ", request), ErrorMessage: "Регистратор не ответил");
+                ShiftNumber: null, ReceiptNumber: null, RegisteredAt: null, UnsentDocuments: 0,
+                Slip: Slip("НЕТ ОТВЕТА ОТ ККТ", request), Error: "Регистратор не ответил");
 
         // The lock is released during the scenario checks and taken again here, so two concurrent
         // calls with the same receipt id can both pass the check above and both be issued.
@@ -125,20 +125,25 @@ public sealed class SimulatedFiscalRegistrar : IFiscalRegistrar, INonFiscalPrint
             // «Фискальный признак» — детерминированный из заказа, чтобы касса показывала стабильное значение.
             var sign = (request.ReceiptId.GetHashCode() & int.MaxValue).ToString().PadLeft(10, '4');
             var result = new FiscalResult(
-                FiscalOutcome.Registered, "0",
-                FiscalDocument: _document,
+                FiscalOutcome.Success, "0",
+                FiscalDocumentNumber: _document,
                 FiscalSign: sign,
                 FiscalDriveNumber: Drive,
-                Shift: _shift,
-                ReceiptInShift: _receiptInShift,
+                ShiftNumber: _shift,
+                ReceiptNumber: _receiptInShift,
                 RegisteredAt: at,
-                ErrorCount: 0,
-                PrintedSlip: Slip(request.Operation == FiscalOperation.Sale ? "ПРИХОД" : "ВОЗВРАТ ПРИХОДА", request,
+                UnsentDocuments: 0,
+                Slip: Slip(request.Operation == FiscalOperation.Sale ? "ПРИХОД" : "ВОЗВРАТ ПРИХОДА", request,
                     fd: _document, sign: sign, at: at));
             // Only registered results are kept, and LookupAsync reads them from here.
             _issued[request.ReceiptId] = result;
             return result;
         }
+    }
+
+    public Task<FiscalStatus> StatusAsync(CancellationToken ct)
+    {
+        lock (_lock) return Task.FromResult(new FiscalStatus(true, _shiftOpenedAt is not null, _shift, _shiftOpenedAt, Drive, null, 0, null));
     }
 
     public Task<FiscalResult?> LookupAsync(Guid receiptId, CancellationToken ct)
@@ -158,10 +163,10 @@ public sealed class SimulatedFiscalRegistrar : IFiscalRegistrar, INonFiscalPrint
             $"{Banner}\n{title}\nСМЕНА: {_shift}\nКАССИР: {cashier ?? "—"}\n" +
             $"ФН: {Drive}\nФД: {_document}\nФПД: {sign}\n{at:dd.MM.yyyy HH:mm}\n{Banner}";
         return new FiscalResult(
-            FiscalOutcome.Registered, "0",
-            FiscalDocument: _document, FiscalSign: sign, FiscalDriveNumber: Drive,
-            Shift: _shift, ReceiptInShift: null, RegisteredAt: at, ErrorCount: 0,
-            PrintedSlip: slip);
+            FiscalOutcome.Success, "0",
+            FiscalDocumentNumber: _document, FiscalSign: sign, FiscalDriveNumber: Drive,
+            ShiftNumber: _shift, ReceiptNumber: null, RegisteredAt: at, UnsentDocuments: 0,
+            Slip: slip);
     }
 
     /// <summary>Текст чека симулятора: строки, итог, оплата и реквизиты документа.</summary>

@@ -226,3 +226,35 @@ public static class PaymentTypes
     public static bool ValidSnapshot(string method, PaymentTypeSnapshot? t) => t == null || t.Id != Guid.Empty && !string.IsNullOrWhiteSpace(t.Name) && t.Name.Length <= 80 && (method == "Cash" ? t.Provider == "cash" && t.DeviceId == null : method == "Card" && t.Provider is "simulator" or "arcus2" or "sber-upos" or "external");
     public static PaymentTypeSnapshot? Snapshot(string? json) => json == null ? null : JsonSerializer.Deserialize<PaymentTypeSnapshot>(json);
 }
+public static class Money
+{
+    /// <summary>Цена весового блюда — за 100 г или за 1 кг; прочие базы меню приводит к 100 г</summary>
+    public static readonly IReadOnlySet<int> PriceBases = new HashSet<int> { 100, 1000 };
+    public static bool Weighed(string unit) => unit is "kg" or "gram";
+    /// <summary>
+    /// The price base in the line's weight unit: kg weights count 10 g steps, so 100 g is 10 of
+    /// them; gram weights count grams. A line stored without a base is priced per 100 g.
+    /// </summary>
+    public static long Base(SaleLine l) => (l.BaseGrams ?? 100) / (l.Unit == "kg" ? 10 : 1);
+    /// <summary>
+    /// Modifiers are chosen per portion: a piece line has Quantity portions, a weighed line is one
+    /// portion whatever it weighs.
+    /// </summary>
+    public static int Portions(SaleLine l) => Weighed(l.Unit) && l.WeightMinor is > 0 ? 1 : l.Quantity;
+    /// <summary>
+    /// A weighed line costs price × weight / base, rounded half up to whole kopecks: 350 g at 120
+    /// per 100 g gives 420. Other lines, and weighed lines with no weight, cost price × quantity.
+    /// </summary>
+    public static long DishLine(SaleLine l) => Weighed(l.Unit) && l.WeightMinor is > 0 ? checked((long)Math.Round((decimal)l.PriceMinor * l.WeightMinor.Value / Base(l), MidpointRounding.AwayFromZero)) : checked(l.PriceMinor * l.Quantity);
+    /// <summary>The dish plus its paid modifiers over every portion.</summary>
+    public static long Line(SaleLine l) => checked(DishLine(l) + ModifierMath.PerPortion(l.Modifiers) * Portions(l));
+    public static long Total(IEnumerable<SaleLine> lines) => lines.Aggregate(0L, (s, l) => checked(s + Line(l)));
+    public static long Total(IEnumerable<PaymentPart> parts) => parts.Aggregate(0L, (s, p) => checked(s + p.AmountMinor));
+    /// <summary>Количество для чека и кухни: «2 шт», «1,25 кг», «350 г»</summary>
+    public static string Amount(SaleLine l) => !(Weighed(l.Unit) && l.WeightMinor is > 0) ? l.Quantity + " шт" : l.Unit == "kg" ? (l.WeightMinor.Value / 100m).ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " кг" : l.WeightMinor + " г";
+    /// <summary>
+    /// Cash may be handed over above the total and the rest is change; any other method takes
+    /// exactly the total.
+    /// </summary>
+    public static long Tendered(string method, long total, long paid) => method == "Cash" ? Math.Max(total, paid) : total;
+}

@@ -61,6 +61,34 @@ public class HubDb : DbContext
     }
 }
 
+/// <summary>A cashier account pulled from the cloud. A null ValidUntilUnix means no expiry.</summary>
+public class Account
+{
+    public Guid Id { get; set; }
+    public Guid TenantId { get; set; }
+    public Guid BranchId { get; set; }
+    public string Username { get; set; } = "";
+    public string PasswordHash { get; set; } = "";
+    public string Role { get; set; } = "";
+    public long? ValidUntilUnix { get; set; }
+}
+
+/// <summary>
+/// A sign-in session. Its key is the hash of the token, never the token itself; TokenHash is the
+/// same value under the name the login routes use.
+/// </summary>
+public class Session
+{
+    public string Id { get; set; } = "";
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string TokenHash { get => Id; set => Id = value; }
+    public Guid AccountId { get; set; }
+    public long ExpiresUnix { get; set; }
+    public string Role { get; set; } = "";
+    public Guid TenantId { get; set; }
+    public Guid BranchId { get; set; }
+}
+
 /// <summary>A cashier shift: who opened it, the opening cash and when it was opened and closed.</summary>
 public class Shift
 {
@@ -398,6 +426,24 @@ public class CloudGroupPayment
     public string Status { get; set; } = "Pending";
     public long CreatedUnix { get; set; }
     public long? ResolvedUnix { get; set; }
+}
+
+/// <summary>
+/// One sale event received from a hub, keyed by its EventId. Sequence counts per terminal, so it
+/// repeats across the terminals of a branch.
+/// </summary>
+public class Sale
+{
+    public Guid Id { get; set; }
+    public Guid TenantId { get; set; }
+    public Guid BranchId { get; set; }
+    public Guid? TerminalId { get; set; }
+    public long Sequence { get; set; }
+    public Guid OrderId { get; set; }
+    public Guid ShiftId { get; set; }
+    public long TotalMinor { get; set; }
+    public long SoldUnix { get; set; }
+    public string Json { get; set; } = "";
 }
 
 /// <summary>
