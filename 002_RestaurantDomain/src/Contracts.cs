@@ -15,7 +15,13 @@ public record SaleLine(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     Guid? RecipeVersionId = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    List<SaleModifier>? Modifiers = null);
+    List<SaleModifier>? Modifiers = null,
+    // The chosen variant of the dish (size, portion), omitted from the wire when null.
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    string? Variant = null);
+
+/// <summary>The dining-room table an order is opened at.</summary>
+public record Table(string Name);
 
 public record GroupPaymentCommitInput(long TenderedMinor, string? Rrn);
 

@@ -15,6 +15,8 @@ public class HubDb : DbContext
 
     public DbSet<Account> Accounts => Set<Account>();
     public DbSet<Session> Sessions => Set<Session>();
+    public DbSet<StaffMember> Staff => Set<StaffMember>();
+    public DbSet<StaffAuditEntry> StaffAuditLog => Set<StaffAuditEntry>();
     public DbSet<Shift> Shifts => Set<Shift>();
     public DbSet<LocalOrder> Orders => Set<LocalOrder>();
     public DbSet<LocalDeliveryOrder> DeliveryOrders => Set<LocalDeliveryOrder>();
@@ -29,7 +31,7 @@ public class HubDb : DbContext
     protected override void OnModelCreating(ModelBuilder b)
     {
         b.Entity<Account>().HasIndex(x => x.Username).IsUnique();
-        b.Entity<Session>().HasOne<Account>().WithMany().HasForeignKey(x => x.AccountId);
+        // Session.AccountId is an Account id or, for a staff session, a StaffMember id: no FK to Accounts.
         b.Entity<Outbox>().HasKey(x => x.Sequence);
         // Sequence is assigned by the hub rather than by SQLite, so events keep the order the hub
         // gave them; the caller must pick a value not yet used, or the insert fails on the primary
@@ -87,6 +89,36 @@ public class Session
     public string Role { get; set; } = "";
     public Guid TenantId { get; set; }
     public Guid BranchId { get; set; }
+}
+
+/// <summary>A staff member replicated from the cloud; signs in with e-mail (Username) and password.</summary>
+public class StaffMember
+{
+    public Guid Id { get; set; }
+    public Guid TenantId { get; set; }
+    public Guid BranchId { get; set; }
+    public Guid WorkspaceBranchId { get; set; }
+    public string BranchName { get; set; } = "";
+    public string Username { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    public string Role { get; set; } = "";
+    public string PasswordHash { get; set; } = "";
+    public string Status { get; set; } = "";
+    public bool MustChangePassword { get; set; }
+}
+
+/// <summary>One staff sign-in event kept on the hub.</summary>
+public class StaffAuditEntry
+{
+    public Guid Id { get; set; }
+    public Guid WorkspaceBranchId { get; set; }
+    public Guid BranchId { get; set; }
+    public Guid StaffId { get; set; }
+    public string Username { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    public string Event { get; set; } = "";
+    public DateTimeOffset At { get; set; }
+    public string Note { get; set; } = "";
 }
 
 /// <summary>A cashier shift: who opened it, the opening cash and when it was opened and closed.</summary>
@@ -296,6 +328,11 @@ public class HubState
     /// </summary>
     public string? TerminalGroupJson { get; set; } = "null";
     public Guid? TerminalId { get; set; }
+    /// <summary>
+    /// The state document read through HubDb.LoadStateAsync: the branch config, which carries the
+    /// address directory ("directory": [{city, street}]) and its DaData key ("directoryToken").
+    /// </summary>
+    public string Data => ConfigJson;
 }
 
 // ============================ CLOUD (Postgres) ============================

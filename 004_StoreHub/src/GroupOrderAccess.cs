@@ -37,7 +37,7 @@ static class GroupOrderAccess
         catch (JsonException) { return Results.Conflict(new { error = "Не удалось проверить группу касс. Оплата временно заблокирована." }); }
     }
 
-    public static async Task<(Guid? Id, IResult? Error)> AcquirePaymentClaim(HubDb db, IHttpClientFactory clients, LocalOrder order, Guid commandId, string method, long amount, SelectedPayment selected, CancellationToken ct)
+    public static async Task<(Guid? ClaimId, IResult? Failure)> AcquirePaymentClaim(HubDb db, IHttpClientFactory clients, LocalOrder order, Guid commandId, string method, long amount, SelectedPayment selected, CancellationToken ct)
     {
         var state = await db.State.AsNoTracking().SingleOrDefaultAsync(ct);
         if (state is null) return (null, Results.Conflict(new { error = "Не удалось проверить состояние кассы." }));

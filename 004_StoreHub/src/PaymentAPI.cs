@@ -3,10 +3,11 @@ using Microsoft.EntityFrameworkCore;
 using Restaurant.Devices;
 using Restaurant.Domain;
 using Restaurant.Infrastructure;
+using Restaurant.StoreHub;
 
 public static class PaymentAPI
 {
-    public static async Task<IResult> CreateCard(Guid id, CardInput input, HttpContext c, Db db, Providers providers, PaymentClients clients, ReceiptJournal receipts, CustomerSlipPrinter slips, DeviceStores devices, CancellationToken ct)
+    public static async Task<IResult> CreateCard(Guid id, CardInput input, HttpContext c, HubDb db, PaymentProviders providers, IHttpClientFactory clients, FiscalReceipts receipts, ReceiptPrinting slips, CancellationToken ct)
     {
         if (input.CommandId == Guid.Empty) return Results.BadRequest();
         // The hash binds the request body to the order id, so reusing a command id with a
@@ -44,7 +45,7 @@ public static class PaymentAPI
         var reference = input.Reference?.Trim();
         if (reference?.Length > 40) return Results.BadRequest(new { error = "Номер чека терминала — не длиннее 40 символов" });
         var claim = await GroupOrderAccess.AcquirePaymentClaim(db, clients, order, input.CommandId, "Card", cardAmount, selected, ct);
-        if (claim.Refusal is { } refusedClaim) return refusedClaim;
+        if (claim.Failure is { } refusedClaim) return refusedClaim;
         var intent = new PaymentIntent
         {
             Id = Guid.NewGuid(),
@@ -80,7 +81,8 @@ public static class PaymentAPI
         {
             order = await db.Orders.SingleAsync(x => x.Id == order.Id, ct);
             Payments.Add(order, new PaymentPart("Card", intent.AmountMinor, intent.AmountMinor, intent.Rrn, PaymentTypes.Snapshot(intent.TypeJson)));
-            if (Payments.FinishIfCovered(db, order, input.CommandId, devices.Tenant, devices.Branch, intent.Rrn))
+            var hub = await db.State.AsNoTracking().SingleAsync(ct);
+            if (Payments.FinishIfCovered(db, order, input.CommandId, hub.TenantId, hub.BranchId, intent.Rrn))
                 receipts.Enqueue(db, order, receipts.Prepare(db, order, cashier.Username));
             intent.Status = "Approved";
         }

@@ -60,7 +60,7 @@ public static class AtolProbe
             await process.WaitForExitAsync(timeout.Token);
             var raw = await output;
             await error;
-            var result = JsonSerializer.Deserialize<AtolProbeResult>(raw,new(JsonSerializerDefaults.Web));
+            var result = JsonSerializer.Deserialize<AtolProbeResult>(raw,new JsonSerializerOptions(JsonSerializerDefaults.Web));
             // The child's reply is accepted only if it exited with 0, carries schema version 1 and
             // this Source, and echoes the same port (case-insensitive). Anything else, including
             // null JSON, becomes an attempted failure.
@@ -78,3 +78,8 @@ public static class AtolProbe
         { return Failure(port,"Не удалось запустить проверку АТОЛ. Обновите Dorravo и повторите проверку.",false); }
     }
 }
+
+/// <summary>
+/// The ATOL status the `--atol-probe` child prints as camelCase JSON and its parent reads back.
+/// </summary>
+public sealed record AtolProbeResult(int SchemaVersion, string Source, string Port, bool Connected, bool ConnectionChecked, string Message, long CheckedUnix);

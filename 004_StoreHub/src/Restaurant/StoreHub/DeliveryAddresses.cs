@@ -145,3 +145,8 @@ public static class DeliveryAddresses
     .Split(' ', StringSplitOptions.RemoveEmptyEntries)
     .All(word => Normalize(value).Contains(word, StringComparison.Ordinal));
 }
+/// <summary>
+/// One address offered to the cashier; Source is "online", "history" or "directory".
+/// </summary>
+public sealed record AddressSuggestion(string Label, string City, string Street, string House, string Building, string Apartment,
+  string Entrance, string Floor, string Intercom, string Note, double? Latitude, double? Longitude, string Source);

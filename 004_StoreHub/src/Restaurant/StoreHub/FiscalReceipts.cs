@@ -26,7 +26,7 @@ public sealed class FiscalReceipts(IConfiguration configuration, IFiscalRegistra
                                                x.Adapter == "atol-dto10" && x.Target == target &&
                                                (x.Status == "Unknown" || x.Status == "Processing")))
             throw new ArgumentException("Есть чек без подтверждения от АТОЛ. Проверьте его на кассе с администратором; повторная выдача заблокирована.");
-        var tax = TaxSystem.OsnUsn;
+        var tax = TaxSystem.Osn;
         var vat = VatRate.None;
         // With a real register, both the tax system and the VAT rate must parse to defined enum
         // values. The defaults above apply only to the simulator.
@@ -62,7 +62,7 @@ public sealed class FiscalReceipts(IConfiguration configuration, IFiscalRegistra
         var payments = Payments.Read(order);
         return new FiscalRequest(
             order.Id,
-            FiscalOperation.SellCheck,
+            FiscalOperation.Sale,
             fiscalLines,
             new FiscalPayment(payments.Where(x => x.Method == "Cash").Sum(x => x.AmountMinor),
                 payments.Where(x => x.Method == "Card").Sum(x => x.AmountMinor)),
