@@ -63,6 +63,12 @@ public interface IPaymentTerminal
     Task<TerminalOutcome> PurchaseAsync(PaymentRequest request, CancellationToken ct);
 }
 
+/// <summary>Терминал со сверкой итогов: закрывает день на терминале перед закрытием смены.</summary>
+public interface ISettlementTerminal
+{
+    Task<TerminalOutcome> ReconcileAsync(CancellationToken ct);
+}
+
 /// <summary>Документ на печать: заголовок крупно, затем текст.</summary>
 public record PrintJob(string Title, string Body);
 

@@ -8,12 +8,12 @@ namespace Restaurant.Devices;
 public sealed record BankSoftware(string Kind,           // "double" | "gazelle"
                                   string Label,          // "Bank.double 15.07.2021"
                                   string Folder,
-                                  string Version,        // "15.07.2021"
-                                  string Architecture,   // "nt32" | "nt64"
-                                  string IniFile,
+                                  string? Version,       // "15.07.2021"
+                                  string? Architecture,  // "nt32" | "nt64"
+                                  string? IniFile,
                                   IReadOnlyDictionary<string, string> Settings,
-                                  string ConfiguredPort, // the port IT runs on, straight from the ini
-                                  string NetworkAddress);// host:port, for tcp:gazelle:<port>@<host>
+                                  string? ConfiguredPort,// the port IT runs on, straight from the ini
+                                  string? NetworkAddress);// host:port, for tcp:gazelle:<port>@<host>
 
 /// <summary>A COM port of the till; Family and FamilyLabel come from TerminalDiscoveryRules.Recognize, null when not recognised.</summary>
 public sealed record SerialPortInfo(string Port, string Name, string? Vid, string? Family, string? FamilyLabel);

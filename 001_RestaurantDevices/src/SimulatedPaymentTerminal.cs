@@ -10,7 +10,7 @@ namespace Restaurant.Devices;
 /// авторизации, чтобы по чеку нельзя было спутать с настоящей операцией. Сценарии:
 /// approve — одобрено; decline — отказ; unknown — нет ответа от терминала.
 /// </summary>
-public sealed class SimulatedPaymentTerminal : IPaymentTerminal
+public sealed class SimulatedPaymentTerminal : IPaymentTerminal, ISettlementTerminal
 {
     private readonly string _defaultScenario;
     private readonly int _latencyMs;
@@ -51,6 +51,16 @@ public sealed class SimulatedPaymentTerminal : IPaymentTerminal
 
             _ => Approved(request, amount, stamp),
         };
+    }
+
+    /// <summary>Сверка итогов: без ответа (сценарий unknown) не выполнена, иначе итоги сведены.</summary>
+    public async Task<TerminalOutcome> ReconcileAsync(CancellationToken ct)
+    {
+        await Task.Delay(_latencyMs, ct);
+        var stamp = DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm");
+        return _defaultScenario.Trim().ToLowerInvariant() == "unknown"
+            ? new TerminalOutcome(PaymentOutcome.Unknown, "992", null, null, $"{Banner}\nСВЕРКА ИТОГОВ\nНЕТ ОТВЕТА ОТ ТЕРМИНАЛА\n{stamp}\n{Banner}")
+            : new TerminalOutcome(PaymentOutcome.Approved, "000", null, null, $"{Banner}\nСВЕРКА ИТОГОВ\nИТОГИ СОВПАЛИ\nТЕРМИНАЛ: SIMULATOR\n{stamp}\n{Banner}");
     }
 
     private static TerminalOutcome Approved(PaymentRequest request, string amount, string stamp)

@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 
 namespace Restaurant.Domain;
 
-public record LoginInput(string Username, string Password, string TerminalKey);
+public record LoginInput(string Username, string Password, string TerminalKey, Guid AccountId);
 /// <summary>
 /// Modifiers defaults to null, not an empty list.
 /// </summary>

@@ -243,48 +243,6 @@ app.MapGet("/auth/cashiers", async (HubDb db) =>
         branchId = first.BranchId, username = first.Username });
 });
 app.MapGet("/devices/atol-setup", () => Results.Ok(new { setup = AtolSetupPreference.Read(dataDirectory) }));
-app.MapPost("/devices/{id}/health-check", async (Guid id, HubDb db, CancellationToken ct) =>
-{
-    var device = await db.Devices.FindAsync([id], ct);
-    // A device outside the current terminal scope is answered as not found.
-    if (device is null || !TerminalDeviceScope.Visible(device, TerminalDeviceScope.Current(db))) return Results.NotFound();
-    var result = await DeviceReadiness.CheckAsync(device, app.Configuration, ct);
-    device.CheckedUnix = result.CheckedUnix;
-    // A passing check clears the previous error.
-    device.LastError = result.Ok ? null : result.Message;
-    await db.SaveChangesAsync(ct);
-    return Results.Ok(result);
-});
-app.MapPost("/devices/{id}/receipt-test", async (Guid id, HubDb db, CancellationToken ct) =>
-{
-    if (await db.Devices.FindAsync([id]) is not { } stored || !TerminalDeviceScope.Visible(stored, TerminalDeviceScope.Current(db))) return Results.NotFound();
-    if (!stored.Enabled) return Results.Conflict(new { error = "Устройство остановлено. Включите его перед пробной печатью." });
-    // A non-printer device returns 200 with ok=false rather than an error status.
-    if (stored.Kind != "escpos") return Results.Ok(new { ok = false, error = "Пробная печать доступна только для термопринтера. Используйте проверку установки для ККТ и терминала банка." });
-    string error = "";
-    var printer = new Restaurant.Devices.EscPosReceiptPrinter(() => new(stored.Transport, stored.Host, stored.Port,
-        stored.CodePage, stored.Columns, stored.ModelCode), message => error = message);
-    var device = stored;
-    // Unlike the login path, a missing state row is allowed here. The branch name then falls back
-    // to RestaurantName or the default name.
-    var hub = await db.State.AsNoTracking().SingleOrDefaultAsync();
-    var ok = await printer.PrintAsync(new("ПРОВЕРКА ПЕЧАТИ",
-        DeviceSetup.TestTicket(device, LocalSettings.Branch(hub?.ConfigJson, app.Configuration["RestaurantName"] ?? "Ресторан").Item1)), ct);
-    device.CheckedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-    device.LastError = ok ? null : error;
-    await db.SaveChangesAsync();
-    return ok ? Results.Ok(new { ok = true }) : Results.Ok(new { ok = false, error });
-});
-// Always refused, whatever the body.
-app.MapPost("/internal/configure", (Microsoft.AspNetCore.Http.HttpContext c) => HubErrors.Reply(c, 403, "INTERNAL_CONFIGURE_DISABLED",
-    "Внутренняя настройка через тело запроса больше не выполняется.",
-    "Задайте настройки подключения через страницы «Подключение» и «Оборудование» или переустановите рестик."));
-app.MapGet("/plugins", (PluginHost host, Restaurant.Devices.IFiscalRegistrar fiscal) => Results.Ok(new
-{
-    root = host.Root,
-    catalog = "1",
-    items = Restaurant.StoreHub.PluginHost.Builtins(appVersion, fiscal.Kind, app.Configuration.GetValue<bool>("SberUpos:Enabled", false)).Concat(host.List()),
-}));
 app.MapPost("/deliveries/draft-from-request", async (Restaurant.Domain.DeliveryDraftInput? input, HubDb db, HttpContext c) =>
 {
     // A missing RequestId and Guid.Empty are treated alike.

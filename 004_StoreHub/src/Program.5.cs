@@ -31,41 +31,6 @@ using (var scope = app.Services.CreateScope())
     }
 }
 
-async Task<IResult> CloseShiftAsync(HubDb db, Guid id, CloseShiftRequest? input, HttpContext c, PaymentTerminal terminal, IFiscalDevice fiscal)
-{
-    var shift = await db.Shifts.FindAsync(id);
-    if (shift == null) return Results.NotFound();
-    var account = (Account)c.Items["account"]!;
-    if (shift.CashierId != account.Id) return Results.Forbid();
-    var drafts = await db.Orders.Where(x => x.ShiftId == id && x.Status == "Draft").ToListAsync();
-    var draftIds = drafts.Select(d => d.Id).ToList();
-    if (input!.CancelDraft)
-    {
-        var hasCardBeforeCancel = drafts.Any(OrderMoney.Taken);
-        if (hasCardBeforeCancel || await db.PaymentIntents.AnyAsync(x => (x.Status == "Pending" || x.Status == "Unknown") && draftIds.Contains(x.OrderId))) return Results.Conflict(new { error = "В открытом заказе уже есть оплата. Дооплатите его перед закрытием смены — отменить такой заказ нельзя." });
-    }
-    else if (drafts.Count > 0) return Results.Conflict(new { error = "Перед закрытием завершите или явно отмените открытые и отложенные заказы" });
-    if (!input.CarryDeferred && await db.Orders.AnyAsync(x => x.ShiftId == id && x.Status == "Deferred")) return Results.Conflict(new { error = "Есть отложенные заказы. Подтвердите их перенос в следующую смену" });
-    if (await db.PaymentIntents.AnyAsync(x => (x.Status == "Unknown" || x.Status == "Pending") && db.Orders.Any(o => o.Id == x.OrderId && o.ShiftId == id))) return Results.Conflict(new { error = "Перед закрытием выполните сверку неподтверждённых платежей" });
-    if (await db.FiscalReceipts.AnyAsync(x => x.Adapter != "simulator" && x.Status != "Registered" && db.Orders.Any(o => o.Id == x.OrderId && o.ShiftId == id))) return Results.Conflict(new { error = "Есть продажа без подтверждённого чека АТОЛ. Проверьте чек с администратором перед закрытием смены." });
-    if (await db.PaymentIntents.AnyAsync(x => x.Terminal == "sber-upos" && x.Status == "Approved" && db.Orders.Any(o => o.Id == x.OrderId && o.ShiftId == id))) return Results.Conflict(new { error = "Автоматическая сверка итогов Сбер UPOS ещё не подключена. Закрытие этой смены заблокировано; обратитесь к администратору." });
-    if (builder.Configuration.GetValue("CardPaymentsEnabled", false) && terminal is ISettlementTerminal settlement
-        && await db.PaymentIntents.AnyAsync(x => x.Status == "Approved" && db.Orders.Any(o => o.Id == x.OrderId && o.ShiftId == id)))
-    {
-        var settlementResult = await settlement.ReconcileAsync(c.RequestAborted);
-        if (settlementResult.Outcome != PaymentOutcome.Approved) return Results.Conflict(new { error = "Не удалось выполнить сверку итогов терминала", detail = settlementResult.Slip, kind = terminal.Kind });
-    }
-    if (!await db.Shifts.AnyAsync(x => x.Id != id && x.ClosedUnix == null))
-    {
-        var fiscalClose = await fiscal.CloseShiftAsync(account.Username, c.RequestAborted);
-        if (fiscalClose.Outcome != FiscalOutcome.Registered) return Results.Conflict(new { error = "ККТ не закрыла смену", detail = fiscalClose.Error ?? fiscalClose.Slip, kind = fiscal.Kind });
-    }
-    await using var transaction = await db.Database.BeginTransactionAsync();
-    if (input.CancelDraft) foreach (var d in drafts) { d.Status = "Cancelled"; d.Revision++; }
-    if (shift.ClosedUnix == null) { shift.ClosedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds(); shift.Revision++; }
-    await db.SaveChangesAsync(); await transaction.CommitAsync();
-    return Results.Ok(shift);
-}
 app.MapGet("/api/health", async (HubDb db, PaymentTerminal terminal, ISyncTrigger sync, IFiscalDevice fiscal, ICashDrawerController cash) =>
 {
     var statusConnection = db.Database.GetDbConnection(); await statusConnection.OpenAsync();

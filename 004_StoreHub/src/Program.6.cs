@@ -328,28 +328,6 @@ app.MapGet("/app/local/maintenance/{operationId:guid}/chunks/{ordinal:int}", asy
     };
 });
 
-async Task<IResult> Draft(HttpContext c, HubDb db, OrderInput input)
-{
-    if (input.CommandId == Guid.Empty)
-        return Results.BadRequest();
-    var hash = Security.Hash(JsonSerializer.Serialize(input));
-    var prior = await db.Commands.FindAsync(input.CommandId);
-    if (prior != null)
-        return prior.Kind == "create-order" && prior.Hash == hash ? Results.Ok(await db.Orders.FindAsync(prior.ResourceId)) : Results.Conflict();
-    var cashier = (Account)c.Items["account"]!;
-    var shift = await db.Shifts.SingleOrDefaultAsync(x => x.CashierId == cashier.Id && x.ClosedUnix == null);
-    if (shift is null)
-        return Results.Conflict(new { v = "Откройте смену" });
-    var state = await db.State.SingleAsync();
-    var menu = JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson);
-    var lines = Program.BuildLines(input.Lines, menu);
-    var order = new LocalOrder { Id = Guid.NewGuid(), OpenedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), TenantId = tenant, BranchId = branch, ShiftId = shift.Id, MenuVersion = state.MenuVersion, LinesJson = JsonSerializer.Serialize(lines), TotalMinor = Money.Total(lines), Revision = 1 };
-    db.Orders.Add(order);
-    db.Commands.Add(new Command { Id = input.CommandId, Kind = "create-order", Hash = hash, ResourceId = order.Id });
-    await db.SaveChangesAsync();
-    return Results.Ok(order);
-}
-
 await app.RunAsync();
 
 public partial class Program

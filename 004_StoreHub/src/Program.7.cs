@@ -5,8 +5,9 @@ using Restaurant.Infrastructure;
 using Restaurant.StoreHub;
 
 public partial class Program {
-    void MapCashPayment() {
-        app.MapPost("/api/orders/{id:guid}/pay-cash", async Task<IResult> (
+    static void MapCashPayment() {
+        app.MapPost("/api/orders/{id:guid}/pay-cash", Cash); }
+    static async Task<IResult> Cash(
     CashInput input,
     Guid id,
     HubDb db,
@@ -15,7 +16,7 @@ public partial class Program {
     FiscalReceipts receipts,
     ReceiptPrinting slips,
     IHttpClientFactory clients,
-    CancellationToken ct) => {
+    CancellationToken ct) {
         if (input.CommandId == Guid.Empty) return Results.BadRequest();
         // The hash covers the body and the route id, so reusing a CommandId with another amount or
         // order gets Conflict, not a replay.
@@ -81,6 +82,5 @@ public partial class Program {
             await slips.PrintCustomerAsync(db, o, cashier.Username, ct);
         }
         return Results.Ok(Payments.OrderView(o));
-    });
     }
 }

@@ -6,12 +6,13 @@ using Microsoft.Extensions.Logging;
 using Restaurant;
 using Restaurant.Domain;
 using Restaurant.Infrastructure;
+using Restaurant.StoreHub;
 
 public partial class Program
 {
     private sealed partial class BranchScope
     {
-        async Task<IResult> ResolvePaymentIntentAsync(Guid intentId, ResolveInput input, Restaurant.Infrastructure.HubDb db, CancellationToken ct, HttpContext c)
+        internal static async Task<IResult> ResolvePaymentIntentAsync(Guid intentId, ResolveInput input, Restaurant.Infrastructure.HubDb db, CancellationToken ct, HttpContext c, FiscalReceipts receipts, ReceiptPrinting slips)
         {
             if (input.CommandId == Guid.Empty)
                 return Results.BadRequest();
@@ -83,7 +84,8 @@ public partial class Program
                 Payments.Add(order, new PaymentPart("Card", intent.AmountMinor, intent.AmountMinor, intent.Rrn,
                     PaymentTypes.Snapshot(intent.TypeJson)));
 
-                Payments.FinishIfCovered(db, order, intent.CommandId, tenant, branch, intent.Rrn);
+                if (Payments.FinishIfCovered(db, order, intent.CommandId, tenant, branch, intent.Rrn))
+                    receipts.Enqueue(db, order, receipts.Prepare(db, order, cashier.Username));
 
                 intent.Status = "Approved";
             }
@@ -120,6 +122,8 @@ public partial class Program
             await tx.CommitAsync(ct);
             
             var order2 = await db.Orders.FindAsync([intent.OrderId]);
+            if (input.Approved && order2!.Status == "Paid")
+            { await receipts.DispatchAsync(db, order2.Id); await slips.PrintCustomerAsync(db, order2, ((Account)c.Items["account"]!).Username, ct); }
             
             return Results.Ok(Payments.View(intent, order2!));
         }

@@ -7,6 +7,7 @@ using Restaurant.Devices;
 using Restaurant.Domain;
 using Restaurant.Infrastructure;
 using Restaurant.StoreHub;
+using Restaurant.StoreHub.Contracts;
 if (args.Contains("--atol-probe", StringComparer.OrdinalIgnoreCase))
 {
     // Read-only manager health snapshot — no fiscal command, works on a live till.
@@ -35,8 +36,8 @@ var enrollment = Enrollment.Load(enrollmentPath);
 if (!builder.Environment.IsDevelopment() && enrollment is null)
     throw new InvalidOperationException($"Store Hub is not enrolled. Missing {enrollmentPath}");
 builder.Configuration.AddJsonFile(Path.Combine(dataDirectory, "device-integration.json"), optional: true, reloadOnChange: false);
-var tenant = Guid.Parse(builder.Configuration["TenantId"] ?? Security.TenantA.ToString());
-var branch = Guid.Parse(builder.Configuration["BranchId"] ?? Security.BranchA.ToString());
+tenant = Guid.Parse(builder.Configuration["TenantId"] ?? enrollment?.TenantId ?? Security.TenantA.ToString());
+branch = Guid.Parse(builder.Configuration["BranchId"] ?? enrollment?.BranchId ?? Security.BranchA.ToString());
 var appVersion = System.Reflection.Assembly.GetExecutingAssembly()
                      .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
                      ?.InformationalVersion
@@ -54,7 +55,7 @@ builder.Services.AddSingleton<PluginHost>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<PluginHost>());
 builder.Services.AddSingleton<IPaymentTerminal>(_ => DeviceAdapters.Payment(builder.Configuration));
 builder.Services.AddSingleton<PaymentProviders>();
-builder.Services.AddScoped<IFiscalRegistrar>(_ => DeviceAdapters.Fiscal(builder.Configuration));
+builder.Services.AddScoped<IFiscalRegistrar>(sp => FiscalSetup.Create(builder.Configuration, sp.GetRequiredService<HubDb>()));
 builder.Services.AddScoped<FiscalReceipts>();
 builder.Services.AddScoped<ReceiptPrinting>();
 builder.Services.AddHostedService<FiscalReceiptWorker>();
@@ -96,7 +97,7 @@ builder.Services.AddOpenApi();
 builder.Services.AddCors(o => o.AddDefaultPolicy(p => p
     .WithOrigins("http://localhost:5173", "http://tauri.localhost", "tauri://localhost")
     .AllowAnyMethod().AllowAnyHeader()));
-var app = builder.Build();
+app = builder.Build();
 app.UseCors();
 // Local API contract: success returns JSON; failure returns one readable
 // Russian reason with status 400/409/500. Malformed JSON is framework 400.
@@ -143,7 +144,7 @@ app.MapPost("/auth/login", async (LoginInput input, HubDb db) =>
         return Results.BadRequest(new { error = "Слишком много попыток входа. Подождите 5 минут, заведующий может сбросить блокировку на «Приём заказов»." });
     var account = await db.Accounts.SingleOrDefaultAsync(x =>
         x.TenantId == tenant && x.Id == input.AccountId);
-    if (account is null || account.PasswordHash != Security.Password(input.Password)
+    if (account is null || !Security.Verify(input.Password, account.PasswordHash)
         // Cloud users carry an optional expiry (synced as epoch seconds / null).
         // NULL = не ограничен.
         || (account.ValidUntilUnix is { } until
@@ -154,7 +155,8 @@ app.MapPost("/auth/login", async (LoginInput input, HubDb db) =>
     }
     Throttle.Clear(Throttle.Key(input.AccountId));
     var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-    db.Sessions.Add(new Session { TokenHash = Security.Hash(token), AccountId = account.Id, Role = account.Role });
+    db.Sessions.Add(new Session { TokenHash = Security.Hash(token), AccountId = account.Id, Role = account.Role,
+        ExpiresUnix = DateTimeOffset.UtcNow.AddHours(12).ToUnixTimeSeconds() });
     await db.SaveChangesAsync();
     return Results.Ok(new { token, account.Id, account.Username, role = account.Role });
 });
@@ -191,6 +193,7 @@ app.MapPost("/auth/staff-login", async (LoginInput input, HubDb db, HttpContext 
     {
         TokenHash = Security.Hash(token),
         AccountId = m.Id,
+        ExpiresUnix = DateTimeOffset.UtcNow.AddHours(12).ToUnixTimeSeconds(),
         Role = m.Role,
         TenantId = m.TenantId,
         // This hub serves exactly its enrolled branch (checked just above).
@@ -224,7 +227,7 @@ app.MapPost("/auth/staff-login", async (LoginInput input, HubDb db, HttpContext 
     });
 });
 // Back-compat alias: cashier PIN login (cached account)
-app.MapPost("/auth/pin-login", async (PinLoginInput input, HubDb db, HttpContext ctx) =>
+app.MapPost("/auth/pin-login", async (Restaurant.StoreHub.Contracts.PinLoginInput input, HubDb db, HttpContext ctx) =>
 {
     // Per-account throttle: 5 failures → 5-minute lock.
     var throttleKey = Throttle.Key(input.AccountId);
@@ -232,7 +235,7 @@ app.MapPost("/auth/pin-login", async (PinLoginInput input, HubDb db, HttpContext
         return Results.BadRequest(new { error = "Слишком много попыток входа. Подождите 5 минут и попробуйте снова." });
     var account = await db.Accounts.SingleOrDefaultAsync(x =>
         x.TenantId == tenant && x.Id == input.AccountId);
-    if (account is null || account.PasswordHash != Security.Password(input.Password)
+    if (account is null || !Security.Verify(input.Password, account.PasswordHash)
         || (account.ValidUntilUnix is { } until
             && until <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()))
     {
@@ -241,7 +244,8 @@ app.MapPost("/auth/pin-login", async (PinLoginInput input, HubDb db, HttpContext
     }
     Throttle.Clear(throttleKey);
     var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-    db.Sessions.Add(new Session { TokenHash = Security.Hash(token), AccountId = account.Id, Role = account.Role });
+    db.Sessions.Add(new Session { TokenHash = Security.Hash(token), AccountId = account.Id, Role = account.Role,
+        ExpiresUnix = DateTimeOffset.UtcNow.AddHours(12).ToUnixTimeSeconds() });
     await db.SaveChangesAsync();
     return Results.Ok(new
     {
@@ -292,69 +296,19 @@ app.MapPost("/devices/terminal-discovery/comport", async (ComPortFixInput input,
         ? Results.Ok(new { saved, message, result = TerminalDiscovery.Run(config, known) })
         : Results.BadRequest(new { error = message });
 });
-// Runtime+TCP probe of a registered device — does not depend on Enabled
-// (a disabled device may be re-checked before being turned back on). Only
-// card terminals have a real check; everything else is a labelled no-op.
-app.MapPost("/devices/{id:guid}/check",
-    async (Guid id, HubDb db, CancellationToken ct) =>
-    {
-        var device = await db.Devices.FindAsync([id]);
-        if (device is null)
-            return Results.NotFound();
-        if (device.Kind != "card-terminal")
-            return Results.Ok(new { @checked = false, error = "Для этого типа устройства проверка ещё не реализована." });
-        var kept = TerminalDeviceStore.Signer(device.ViewJson);
-        SumUpConfig cfg;
-        try
-        {
-            cfg = SumUpConfig.ForTargetWithSigner(device.Host, kept,
-                Rsa4096PemSigner.FromFileAsync(TerminalDiscovery.PrivateKeyPath));
-        }
-        catch (InvalidOperationException e) when (e.Message.Contains("параметров", StringComparison.Ordinal))
-        {
-            return Results.Ok(new { @checked = false, error = e.Message });
-        }
-        if (cfg.Target is null)
-            return Results.Ok(new { @checked = false, error = $"Некорректный адрес терминала в устройстве: {device.Host}" });
-        var available = await new SumUpTerminalAdapter(cfg, ct, "Europe/Moscow")
-            .EnumerateAvailableAsync();
-        if (available is null)
-        {
-            return Results.Ok(new { @checked = false, isDetected = false,
-                error = "Сервис СБП недоступен. Проверьте интернет и попробуйте ещё раз." });
-        }
-        if (!available.Any(x => x.Id == cfg.ReaderId))
-        {
-            return Results.Ok(new
-            {
-                @checked = false,
-                isDetected = false,
-                error = $"Найден {available.Count} терминал(а/ов), но код '{cfg.ReaderId}' отсутствует в этой точке продаж.",
-            });
-        }
-        // Poll detection: cloud round-trip then a real LAN TCP on the target. Read-only;
-        // does NOT post any session or charge the card.
-        var status = await new SumUpTerminalAdapter(cfg, ct, "Europe/Moscow").GetDetectedStateAsync();
-        var probe = status.IsDetected ? null : DeviceTcpProbe.Probe(cfg.Target);
-        if (!status.IsDetected && probe is not { Reachable: true })
-            probe = DeviceTcpProbe.Probe(cfg.Target);
-        // Device error statuses differ per terminal; we expose every property
-        // name that contains "error" case-insensitively.
-        Dictionary<string, object?> errorTokens = new(StringComparer.OrdinalIgnoreCase);
-        foreach (var kv in status.RawProperties)
-            if (kv.Key.Contains("error", StringComparison.OrdinalIgnoreCase))
-                errorTokens[kv.Key] = kv.Value.JsonValue;
-        return Results.Ok(new
-        {
-            @checked = true,
-            isDetected = status.IsDetected,
-            status,
-            errorTokens,
-            tcp = probe,
-            viewJson = TerminalDeviceStore.EnrichView(device.ViewJson, probe, status, errorTokens,
-                enrollment?.HubId ?? device.HubId),
-        });
-    });
+// Runtime+TCP probe of a registered device (DeviceReadiness: never pays, never prints).
+app.MapPost("/devices/{id:guid}/check", async (Guid id, HubDb db, CancellationToken ct) =>
+{
+    var device = await db.Devices.FindAsync([id], ct);
+    // A device outside the current terminal scope is answered as not found.
+    if (device is null || !TerminalDeviceScope.Visible(device, TerminalDeviceScope.Current(db))) return Results.NotFound();
+    var result = await DeviceReadiness.CheckAsync(device, app.Configuration, ct);
+    device.CheckedUnix = result.CheckedUnix;
+    // A passing check clears the previous error.
+    device.LastError = result.Ok ? null : result.Message;
+    await db.SaveChangesAsync(ct);
+    return Results.Ok(result);
+});
 // Catalog of built-in printer adapters (ESC/POS, OS driver, simulator).
 app.MapGet("/devices/profiles", () => Results.Ok(PrinterProfiles.Load()));
 // Adapter selection for the till UI: which payment terminal and fiscal
@@ -401,10 +355,36 @@ app.MapPost("/devices/{id:guid}/test", async (Guid id, HubDb db, CancellationTok
     // Back-compat 404 for any old client that still targets /test.
     return Results.NotFound(new { error = "Printer probe was removed. Use the editable device card and 42-char Russian receipt preview." });
 });
+app.MapPost("/devices/{id:guid}/receipt-test", async (Guid id, HubDb db, CancellationToken ct) =>
+{
+    if (await db.Devices.FindAsync([id]) is not { } stored || !TerminalDeviceScope.Visible(stored, TerminalDeviceScope.Current(db))) return Results.NotFound();
+    if (!stored.Enabled) return Results.Conflict(new { error = "Устройство остановлено. Включите его перед пробной печатью." });
+    // A non-printer device returns 200 with ok=false rather than an error status.
+    if (stored.Kind != "escpos") return Results.Ok(new { ok = false, error = "Пробная печать доступна только для термопринтера. Используйте проверку установки для ККТ и терминала банка." });
+    string error = "";
+    var printer = new Restaurant.Devices.EscPosReceiptPrinter(() => new(stored.Transport, stored.Host, stored.Port,
+        stored.CodePage, stored.Columns, stored.ModelCode), message => error = message);
+    var device = stored;
+    // Unlike the login path, a missing state row is allowed here. The branch name then falls back
+    // to RestaurantName or the default name.
+    var hub = await db.State.AsNoTracking().SingleOrDefaultAsync();
+    var ok = await printer.PrintAsync(new("ПРОВЕРКА ПЕЧАТИ",
+        DeviceSetup.TestTicket(device, LocalSettings.Branch(hub?.ConfigJson, app.Configuration["RestaurantName"] ?? "Ресторан").Item1)), ct);
+    device.CheckedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    device.LastError = ok ? null : error;
+    await db.SaveChangesAsync();
+    return ok ? Results.Ok(new { ok = true }) : Results.Ok(new { ok = false, error });
+});
+// Always refused, whatever the body.
+app.MapPost("/internal/configure", (Microsoft.AspNetCore.Http.HttpContext c) => HubErrors.Reply(c, 403, "INTERNAL_CONFIGURE_DISABLED",
+    "Внутренняя настройка через тело запроса больше не выполняется.",
+    "Задайте настройки подключения через страницы «Подключение» и «Оборудование» или переустановите рестик."));
 // Plugin registry — the "Плагины" tab on Устройства.
 app.MapGet("/plugins", (PluginHost host, IFiscalRegistrar fiscal) => Results.Ok(new
 {
-    plugins = host.List(),
+    root = host.Root,
+    catalog = "1",
+    plugins = Restaurant.StoreHub.PluginHost.Builtins(appVersion, fiscal.Kind, app.Configuration.GetValue<bool>("SberUpos:Enabled", false)).Concat(host.List()),
     integration = new[]
     {
         new
@@ -699,89 +679,10 @@ app.MapGet("/menu/images/{id:guid}", async (Guid id, HubDb db) =>
     return image is null ? Results.NotFound() : Results.File(image.Bytes, image.ContentType);
 });
 // --- Shift ---
-app.MapPost("/shifts/open", async (ShiftInput input, HubDb db, HttpContext http, IFiscalRegistrar fiscal) =>
-{
-    // OpenPaidAmountMinor: cash physically on hand at open. Null/negative is
-    // treated as zero — money must never block a shift opening.
-    // Service-fee toggle: false/0 forces 0, anything else is clamped.
-    var percent = input.ServiceChargeEnabled == true ? Math.Clamp(input.ServiceChargePercent ?? 0, 0, 25) : 0;
-    var tipsPercent = input.TipsEnabled == true ? Math.Clamp(input.TipsPercent ?? 0, 0, 25) : 0;
-    var openAmountMinor = Math.Max(0, input.OpenPaidAmountMinor ?? 0);
-    // A client that reads as an emulator must not take money.
-    bool paid = DemoClient.IsDevice(http) && await DemoClient.TakesMoney(http, fiscal);
-    var result = ShiftOperations.Open(await db.ActiveShifts(), await DemoClient.Identity(http, db), TillIdentity(http),
-        paid, openAmountMinor, DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-        // Another venue's shift does not block this one — venue isolation
-        // is the till's branch.
-        Guid.TryParse(enrollment?.BranchId ?? builder.Configuration["BranchId"], out var shiftBranch)
-            ? shiftBranch : null);
-    if (result.Value is not null)
-        (result.Value.ServiceChargeEnabled, result.Value.ServiceChargePercent) = (input.ServiceChargeEnabled == true, percent);
-    if (result.Value is not null)
-        (result.Value.TipsEnabled, result.Value.TipsPercent) = (input.TipsEnabled == true, tipsPercent);
-    return result.Save(db);
-});
-app.MapPost("/shifts/{id:guid}/close", async (Guid id, CloseShiftInput input, HubDb db, HttpContext http, IFiscalRegistrar fiscal, IPaymentTerminal terminal) =>
-{
-    bool paid = DemoClient.IsDevice(http) && await DemoClient.TakesMoney(http, fiscal);
-    var settlement = Payments.ShiftSettlement(input, SumUpConfig.ProviderCode, await DemoClient.Identity(http, db));
-    // Offline safety: card movements never read off the terminal cannot be
-    // reconciled against the drawer — block the close until the till journal
-    // is firm, unless the explicit emergency override is used.
-    if (!settlement.BypassJournalCheck
-        && Payments.CloseBlockedByUnfirmedCard(
-            await db.PaymentIntents.Where(x => x.ShiftId == id).Select(x => new { x.CreatedUnix, x.ExpectedEndUnix }).ToListAsync(),
-            input.CloseAtUnix, token => terminal.FindPayment(token)))
-        return Results.Conflict(new { error = "Закрытие заблокировано: не сняты ожидаемые списания по карте с этой смены. Снимите их журнал на кассе и повторите, либо используйте явное закрытие с риском." });
-    var summary = settlement.BypassJournalCheck
-        ? new PaymentSummary(0, 0, 0, 0, 0, 0, 0, 0)
-        : await terminal.ReadPaymentSummaryAsync(false);
-    // Report before close is best-effort: the shift must close even if the
-    // report cannot be taken.
-    var zNumber = settlement.WithdrawDifference == 0 ? 0
-        : await FiscalReceipts.ZReportAsync(fiscal, summary, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-    var closeAt = DateTimeOffset.FromUnixTimeSeconds(input.CloseAtUnix);
-    var plan = Payments.ClosePlan(settlement.WithdrawDifference, settlement.WithdrawDescription,
-        settlement.ClosingComment, input.CashCounted, zNumber, input.RecipientName,
-        input.Breakdown is { } b ? $"{b.Hundreds}x5000;{b.Fifties}x{b.Amount(5000)}/100;{b.Tens}x{b.Amount(1000)}/100;{b.Fives}x{b.Amount(500)}/100;{b.Twos}x{b.Amount(200)}/100;{b.Ones}x{b.Amount(100)}/100" : null, closeAt, summary,
-        enrollment?.HubId ?? db.State.Single().LocalHubId);
-    var result = ShiftOperations.Close(await db.Shifts.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id), plan, TillIdentity(http));
-    if (result.Value is not null)
-    {
-        settlement.ApplyTo(result.Value);
-        result.Value.BreakdownJson = plan.BreakdownJson;
-        result.Value.ReceiptJson = DeviceAdapters.WrapShiftOpenJournal(plan.ReceiptJson, false, db, await fiscal.ExecuteAsync("поднос выдачи", result.Value.ClosedAtUnix));
-    }
-    await db.SaveChangesAsync();
-    return result.Save(db);
-});
+app.MapPost("/shifts/open", Shift);
+app.MapPost("/shifts/{id:guid}/close", CloseShiftAsync);
 // --- Orders, payments, refunds, printing ---
-app.MapPost("/orders", async (OrderInput input, HubDb db, HttpContext http) =>
-{
-    HandlerState(http).LastSalesPrint = (DateTimeOffset.UtcNow, input.KitchenStationIds?.Count > 0);
-    var state = db.State.Single();
-    if (state.SharedGroupsHealthy is false) return Results.StatusCode(503);
-    if (state.ShiftsInitialized is not true) return Results.StatusCode(503);
-    var menu = JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson, ServerJson.R7)!;
-    var lines = Sales.Compose(input.Lines, input.Total, menu, Cents(state.ServiceChargeEnabled == true, state.ServiceChargePercent),
-        Cents(state.TipsEnabled == true, state.TipsPercent));
-    var stations = input.KitchenStationIds?.Where(x => menu.Stations.Any(s => s.Id == x)).Distinct().Order().ToArray() ?? [];
-    var order = new LocalOrder { Id = Guid.NewGuid(), LocalNumber = await db.Orders.CountAsync() + 1,
-        ShiftId = input.ShiftId, TotalMinor = Money.Total(lines), Status = "Draft", LinesJson = JsonSerializer.Serialize(lines, ServerJson.R7),
-        CustomerOrderId = input.CustomerOrderId,
-        InitialLineKeys = string.Join('\n', lines.Select(LineKey)),
-        // The created order counts as already printed for this sheet set, so
-        // an order without kitchen stations is left alone until real lines exist.
-        KitchenPrintStations = string.Join(',', stations.Order()),
-        KitchenPrintedUnix = stations.Length == 0 ? DateTimeOffset.UtcNow.ToUnixTimeSeconds() : null,
-        MenuVersion = menu.Version, ReadyAtUnix = input.ReadyAtUnix, FireAtUnix = input.FireAtUnix,
-        StationsJson = JsonSerializer.Serialize(stations) };
-    db.Orders.Add(order);
-    if (SharedTickets.Enabled(state) && db.SyncQueue.NeedsGroupBarrier(state.TenantId, order.Id))
-        return Results.Conflict(new { error = "Дождитесь синхронизации группового счёта перед созданием нового заказа" });
-    await db.SaveChangesAsync();
-    return Results.Ok(order);
-});
+app.MapPost("/orders", Draft);
 app.MapPut("/orders/{id:guid}", async (Guid id, UpdateOrder input, HubDb db) =>
 {
     var order = await db.Orders.FindAsync(id);
@@ -804,7 +705,7 @@ app.MapPut("/orders/{id:guid}", async (Guid id, UpdateOrder input, HubDb db) =>
     var sourceUsage = new Dictionary<string, int>();
     var lines = input.Lines.Select(l =>
     {
-        var key = InputKey(l);
+        var key = LineKey(l);
         if (!seen.Add(key)) throw new ArgumentException("Повтор позиции");
         SaleLine? previousLine = null;
         if (previousByKey.TryGetValue(key, out var directPrevious))
@@ -813,7 +714,7 @@ app.MapPut("/orders/{id:guid}", async (Guid id, UpdateOrder input, HubDb db) =>
         }
         else
         {
-            var source = SourceKey(l.SourceLineKey);
+            var source = NormalizeSourceKey(l.SourceLineKey);
             if (source is not null && previousByKey.TryGetValue(source, out var sourceLine))
             {
                 if (sourceLine.DishId != l.DishId)
@@ -826,7 +727,7 @@ app.MapPut("/orders/{id:guid}", async (Guid id, UpdateOrder input, HubDb db) =>
             }
         }
         if (previousLine is null)
-            return ComposeLines([l], menu).Single();
+            return ValidateSnapshot([l], menu).Single();
         var mods = previousLine.Modifiers;
         if (l.Modifiers is not null && !ModifierMath.Same(previousLine.Modifiers, l.Modifiers))
         {
@@ -836,8 +737,8 @@ app.MapPut("/orders/{id:guid}", async (Guid id, UpdateOrder input, HubDb db) =>
                 throw new ArgumentException("Блюда больше нет в меню — модификаторы изменить нельзя");
             mods = ModifierMath.Build(dish, l.Modifiers, previousLine.Modifiers);
         }
-        return previousLine with { Quantity = l.Quantity, WeightMinor = l.WeightMinor, Comment = CleanComment(l.Comment),
-            LineId = CleanLineId(l.LineId), Modifiers = mods };
+        return previousLine with { Quantity = l.Quantity, WeightMinor = l.WeightMinor, Comment = NormalizeSaleComment(l.Comment),
+            LineId = NormalizeLineId(l.LineId), Modifiers = mods };
     }).ToList();
     var linesJson = JsonSerializer.Serialize(lines);
     // The kitchen keeps the original ticket unless the line set actually
@@ -935,90 +836,8 @@ app.MapPost("/orders/{id:guid}/defer", async (Guid id, DeferInput input, HubDb d
     await db.SaveChangesAsync();
     return Results.Ok(order);
 });
-app.MapPost("/orders/{id:guid}/kitchen", async (Guid id, ShiftInput? input, HubDb db, IReceiptPrinter printer, ILoggerFactory logs, IServiceProvider services, CancellationToken ct) =>
-{
-    var state = db.State.Single();
-    if (state.ShiftsInitialized is not true) return Results.StatusCode(503);
-    var db2 = db;
-    var basis = FiscalShiftGate.BasisShift(input?.ShiftId,
-        await db2.Shifts.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id));
-    if (basis is null) return Results.BadRequest(new { error = "Сначала откройте смену" });
-    if (state.SharedGroupsHealthy is false) return Results.StatusCode(503);
-    if (await db.SyncQueue.NeedsGroupBarrierForOrderAsync(state.TenantId, id)) return Results.Conflict(new { error = "Дождитесь синхронизации группового заказа" });
-    // The order's last local change must reach the Cloud before printing.
-    if (db.SyncQueue.NeedsServicePrintBarrier(state.TenantId, id)) return Results.Conflict(new { error = "Дождитесь отправки изменений заказа перед печатью кухонного чека." });
-    if (state.GroupPrintShift is { } waitingShift) return Results.Conflict(new { error = "Дождитесь синхронизации общего счёта перед назначением печатного листа.", waitingReceiptShiftId = waitingShift.Id });
-    var order = await db.Orders.FindAsync(id);
-    if (order is null) return Results.NotFound();
-    if (order.ShiftId != basis.Id) return Results.BadRequest(new { error = "Эта продажа принадлежит другой смене." });
-    if (order.Status is not ("Deferred" or "Activated" or "Draft")) return Results.BadRequest(new { error = order.Status == "Paid" ? "Продажа уже оплачена — на кухню новый лист не назначается" : "Назначить на печать можно только неоплаченную продажу" });
-    var menu = JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson)!;
-    var documents = await WaiterReceipts.StationDocuments(db, basis, order, menu, logs, services, ct);
-    if (documents.Count == 0) return Results.BadRequest(new { error = "Нет блюд для кухни" });
-    // The cashier no longer prints here: the station set is recorded and the
-    // kitchen worker prints from it.
-    var locked = JsonSerializer.Deserialize<Guid[]>(order.StationsJson) ?? [];
-    var expand = Sales.KitchenStationSet(locked,
-        order.KitchenPrintStations is { } spec
-            ? spec.Split(',').Where(s => s.Length > 0).Select(Guid.Parse)
-            : null);
-    if (expand.Reason is not null) return Results.Conflict(new { error = expand.Reason });
-    order.StationsJson = JsonSerializer.Serialize(locked.Order());
-    order.KitchenPrintStations = JsonSerializer.Serialize(expand.Set);
-    order.KitchenPrintedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-    order.KitchenPrintedShiftId = basis.Id;
-    await db.SaveChangesAsync(ct);
-    return Results.Ok();
-});
-app.MapPost("/orders/{id:guid}/service-print", async (Guid id, ServicePrintInput input, HubDb db, IReceiptPrinter printer, ILoggerFactory logs, IServiceProvider services, CancellationToken ct) =>
-{
-    var state = await db.State.SingleAsync(ct);
-    if (state.ShiftsInitialized is not true) return Results.StatusCode(503);
-    var order = await db.Orders.SingleOrDefaultAsync(x => x.Id == id, ct);
-    if (order is null) return Results.NotFound();
-    if (!FiscalShiftGate.RelatedShiftOpen(input.ShiftId, order)) return Results.BadRequest(new { error = "Нужна открытая смена." });
-    if (await db.SyncQueue.NeedsGroupBarrierForOrderAsync(state.TenantId, id))
-        return Results.Conflict(new { error = "Дождитесь синхронизации группового заказа" });
-    if (db.SyncQueue.NeedsServicePrintBarrier(state.TenantId, id))
-        return Results.Conflict(new { error = "Дождитесь отправки изменений заказа перед повторной печатью." });
-    if (input.CommandId == Guid.Empty || input.Kind is not ("order-list" or "to-go-ticket"))
-        return Results.BadRequest(new { error = "Уточните версию заказа и тип бумажного документа." });
-    if (state.GroupPrintShift is { } waitingShift) return Results.Conflict(new
-    {
-        error = "Дождитесь синхронизации общего счёта перед печатью промежуточного документа.",
-        waitingReceiptShiftId = waitingShift.Id,
-    });
-    var hash = Security.Hash(JsonSerializer.Serialize(input) + id);
-    if (await db.Commands.FindAsync([input.CommandId], ct) is { } cached)
-        return cached.Kind == "service-print" && cached.Hash == hash ? Results.Ok() : Results.Conflict();
-    var loadedMenu = JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson)!;
-    var snapLines = JsonSerializer.Deserialize<List<SaleLine>>(order.LinesJson)!;
-    var rows = Receipts.KitchenRows(Receipts.ForPrint(snapLines, loadedMenu, input.Kind == "to-go-ticket",
-        state.Vat20Codes, state.Vat0Codes), false);
-    // Без блюд два одинаковых бумажных документа недоотличимы — отказ.
-    if (rows.Count == 0)
-        return Results.BadRequest(new { error = "Нет блюд для печати." });
-    if (loadedMenu.RestaurantName is not { } venueName
-        || await WaiterReceipts.Printable(db, venueName, state.RestaurantInn, ct) is not ({ } fiscal, null))
-        return Results.BadRequest(new { error = "Профиль заведения не готов к печати." });
-    var target = await PrinterTargets.ResolveAsync(db, "kitchen", printer);
-    if (target is null)
-        return Results.BadRequest(new { error = "Печатающее устройство не настроено." });
-    var job = await WaiterReceipts.Record(db, input.CommandId, hash, id, input.Kind == "to-go-ticket" ? "Не оплачено. Быстрый чек" : "Заказ",
-        input.Kind == "to-go-ticket"
-            ? WaiterReceipts.Ticket(order.LocalNumber, input.PrintedAtUnix, rows, input.Note, fiscal,
-                WaiterReceipts.PayLine(order), Receipts.VatTotals(snapLines, loadedMenu, state.Vat20Codes, state.Vat0Codes))
-            : WaiterReceipts.OrderList(order.LocalNumber, input.Version, input.PrintedAtUnix, rows, input.Note, fiscal),
-        input.Kind, false,
-        await db.Devices.Where(x => x.Enabled && x.Kind == target.Kind)
-            .OrderBy(x => x.Id == target.Id ? 0 : 1).ThenBy(x => x.DisplayName).Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct),
-        target.Bytes);
-    try { await printer.PrintAsync(target, job.Escpos); }
-    catch (Exception)
-    { job.Status = WaiterReceipts.Failed; await db.SaveChangesAsync(CancellationToken.None); throw; }
-    job.Status = WaiterReceipts.PrintedToDevice; await db.SaveChangesAsync(ct);
-    return Results.Ok();
-});
+app.MapPost("/orders/{id:guid}/kitchen", KitchenRouting.Print);
+app.MapPost("/orders/{id:guid}/service-print", KitchenRouting.Print);
 app.MapGet("/orders/{id:guid}/kitchen", KitchenRouting.Route);
 // Bill-sheet payment method catalog.
 app.MapGet("/payment-types", (HubDb db, PaymentProviders providers) =>
@@ -1027,12 +846,13 @@ app.MapGet("/payment-types", (HubDb db, PaymentProviders providers) =>
         revision = db.State.AsNoTracking().Single().PaymentTypesRevision,
         methods = providers.List(db),
     }));
-app.MapPost("/orders/{id:guid}/cash", Payments.Cash);
-app.MapPost("/orders/{id:guid}/card", Payments.CardPayment);
+app.MapPost("/orders/{id:guid}/cash", Cash);
+MapCashPayment();
+app.MapPost("/orders/{id:guid}/card", PaymentAPI.CreateCard);
 // Resolve a WaitingAtTerminal payment intent.
-app.MapPost("/payments/{intentId:guid}/resolve", Payments.Resolve);
-app.MapGet("/orders/{id:guid}/receipt", FiscalReceipts.GetReceipt);
-app.MapGet("/reports/{code}", Reports.Build);
+app.MapPost("/payments/{intentId:guid}/resolve", BranchScope.ResolvePaymentIntentAsync);
+app.MapGet("/orders/{id:guid}/receipt", HandleAsync);
+app.MapGet("/reports/{code}", TillReports.Build);
 using (var scope = app.Services.CreateScope())
 {
 var db = scope.ServiceProvider.GetRequiredService<HubDb>();
@@ -1088,4 +908,4 @@ await FiscalReceipts.RecoverAsync(db);
 }
 app.Run();
 }
-public partial class Program;
+public partial class Program { static Guid tenant, branch; static WebApplication app = null!; }

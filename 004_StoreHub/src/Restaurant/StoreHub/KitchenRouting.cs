@@ -523,4 +523,29 @@ public static class KitchenRouting
             + $"Не напечатано: {string.Join(", ", printedFailed)} — проверьте принтер и сообщите повару.";
         return new ServicePrintResult(printedFailed.Count == 0, [..placesSent], [..printedFailed], [..tickets], message);
     }
+
+    /// <summary>The plan a print would send now, by kitchen place, without printing.</summary>
+    public static async Task<IResult> Route(Guid id, HubDb db, CancellationToken ct)
+    {
+        var order = await db.Orders.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id, ct);
+        if (order is null) return Results.NotFound();
+        var state = await db.State.AsNoTracking().SingleAsync(ct);
+        var cfg = Read(state.ConfigJson);
+        var categories = (string.IsNullOrWhiteSpace(state.MenuJson) ? null : JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson))?.Dishes.ToDictionary(d => d.Id, d => d.Category) ?? new();
+        List<SaleLine> lines = order.Status == "Cancelled" ? [] : JsonSerializer.Deserialize<List<SaleLine>>(order.LinesJson) ?? [];
+        var plan = Plan(lines, Ledger(order.KitchenPrintJson), x => categories.GetValueOrDefault(x)!, cfg, order.Status == "Cancelled");
+        return Results.Ok(new { order.Id, order.KitchenPrintedUnix, order.KitchenTicket,
+            Places = plan.Select(p => new { Id = p.Key, Name = cfg.Places.FirstOrDefault(x => x.Id == p.Key)?.Name ?? "Кухня", Lines = p.Value }) });
+    }
+
+    /// <summary>Kitchen and service print of an order: <see cref="PrintAsync"/> with the till's printers.</summary>
+    public static async Task<IResult> Print(Guid id, ServicePrintInput? input, HubDb db, IReceiptPrinter printer,
+        IConfiguration config, ILoggerFactory logs, IServiceProvider services, CancellationToken ct)
+    {
+        var order = await db.Orders.SingleOrDefaultAsync(x => x.Id == id, ct);
+        if (order is null) return Results.NotFound();
+        var result = await PrintAsync(db, order, printer, config["RestaurantName"] ?? "Ресторан", input?.CancelOnly ?? false,
+            logs.CreateLogger("kitchen"), ct, () => RegisterPrinter.From(services));
+        return result.Ok ? Results.Ok(result) : Results.Conflict(result);
+    }
 }

@@ -4,47 +4,8 @@ using Restaurant.Devices;
 using Restaurant.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Concurrent;
-namespace Restaurant.StoreHub;
 public partial class Program
 {
-    static async Task Main(string[] args)
-    {
- 
-        
-        // Если процесс запущен не из системной папки (т.е. это portable),
-        // сохраняем настройки локально
-        string programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        string x86Path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-        string appPath = AppContext.BaseDirectory;
-
-        if (!appPath.StartsWith(programFilesPath, StringComparison.OrdinalIgnoreCase) && 
-            !appPath.StartsWith(x86Path, StringComparison.OrdinalIgnoreCase))
-        {
-            string dataDir = Path.Combine(appPath, "data");
-            if (!Directory.Exists(dataDir)) Directory.CreateDirectory(dataDir);
-
-            Environment.SetEnvironmentVariable("RESTAURANT_STORE_SETTINGS", Path.Combine(dataDir, "store-settings.json"));
-        }
-
-        // AppData отдаем в runtime через внешнюю папку, иначе обновление папки подхватывает только Program.cs/DLL,
-        // а выбранный пользователем web root остается в старом релизе и перекрывает исправления Shell.ts/styles.css.
-        string? externalAppData = Environment.GetEnvironmentVariable("RESTAURANT_APP_DATA");
-        if (!string.IsNullOrWhiteSpace(externalAppData) && Directory.Exists(externalAppData))
-        {
-            Environment.SetEnvironmentVariable("RESTAURANT_APP_DATA_RESOLVED", externalAppData);
-            AppContext.SetData("RESTAURANT_APP_DATA", externalAppData);
-        }
-        else
-        {
-            // Clears the values when the folder is missing, so a stale value from the parent
-            // environment is not used.
-            Environment.SetEnvironmentVariable("RESTAURANT_APP_DATA_RESOLVED", null);
-            AppContext.SetData("RESTAURANT_APP_DATA", null);
-        }
-
-        RestaurantApp.Run(args);
-    }
-
     internal static bool ValidTransition(string from, string to, bool pickup)
     {
         bool one(params string[] v) => v.Contains(to);

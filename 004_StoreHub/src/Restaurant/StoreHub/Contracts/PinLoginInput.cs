@@ -1,6 +1,6 @@
 namespace Restaurant.StoreHub.Contracts;
 
 /// <summary>
-/// The JSON property takes its name from this parameter, so renaming Pin changes the request shape.
+/// The JSON property takes its name from this parameter, so renaming Password changes the request shape.
 /// </summary>
-public record PinLoginInput(string Pin);
+public record PinLoginInput(Guid AccountId, string Password);
