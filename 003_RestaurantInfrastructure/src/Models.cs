@@ -21,6 +21,8 @@ public class HubDb : DbContext
     public DbSet<LocalOrder> Orders => Set<LocalOrder>();
     public DbSet<LocalDeliveryOrder> DeliveryOrders => Set<LocalDeliveryOrder>();
     public DbSet<Outbox> Outbox => Set<Outbox>();
+    /// <summary>The Outbox seen as the Cloud sync queue: sale events and delivery operations.</summary>
+    public DbSet<Outbox> SyncQueue => Set<Outbox>();
     public DbSet<GroupPaymentOutbox> GroupPaymentOutbox => Set<GroupPaymentOutbox>();
     public DbSet<Command> Commands => Set<Command>();
     public DbSet<HubState> State => Set<HubState>();
@@ -142,7 +144,7 @@ public class Shift
 }
 
 /// <summary>The delivery details of an order: customer, address, courier and delivery status.</summary>
-public class LocalDeliveryOrder
+public record LocalDeliveryOrder
 {
     public Guid Id { get; set; }
     public Guid TenantId { get; set; }
@@ -156,10 +158,10 @@ public class LocalDeliveryOrder
     public string City { get; set; } = "";
     public string Comment { get; set; } = "";
     /// <summary>
-    /// Zero for both coordinates is also what an address with no coordinates reads as.
+    /// Invariant decimal text as the till picked it; null for a pickup or an address with no coordinates.
     /// </summary>
-    public double Latitude { get; set; }
-    public double Longitude { get; set; }
+    public string? Latitude { get; set; }
+    public string? Longitude { get; set; }
     public long? DeliverAtUnix { get; set; }
     public string Status { get; set; } = "New";
     public string CourierName { get; set; } = "";
@@ -171,6 +173,30 @@ public class LocalDeliveryOrder
     public long CreatedUnix { get; set; }
     public long UpdatedUnix { get; set; }
     public long Revision { get; set; } = 1;
+    // Staged by the delivery draft and the commit (POST /delivery/drafts, /delivery/orders).
+    public string? Street { get; set; }
+    public string? PickupPoint { get; set; }
+    public string? PaymentMethod { get; set; }
+    public long? ClosedAtUnix { get; set; }
+    /// <summary>The Cloud's order for this delivery once it has one; a delivery with one is no longer a draft.</summary>
+    public Guid? CloudOrderId { get; set; }
+    public bool? Matched { get; set; }
+    // The courier hand-off the till carries: price, dispatch and pickup code, the provider's quote and card.
+    public string? YandexOfferId { get; set; }
+    public long? CourierPriceMinor { get; set; }
+    public string? CourierDispatchId { get; set; }
+    public string? CourierPickupCode { get; set; }
+    public long? CourierPickupCodeExpiresUnix { get; set; }
+    public string? CourierTrackingUrl { get; set; }
+    public string? Courier { get; set; }
+    public string? CourierExternalRef { get; set; }
+    public string? CourierState { get; set; }
+    public long? CourierQuotedGross { get; set; }
+    public long? CourierQuotedExpiresUnix { get; set; }
+    public long? CourierDispatchedGross { get; set; }
+    /// <summary>The courier card as a JSON list of label/value pairs.</summary>
+    public string? CourierFacts { get; set; }
+    public string? CourierReason { get; set; }
 }
 
 /// <summary>
@@ -256,6 +282,8 @@ public class PaymentIntent
     public string Terminal { get; set; } = "";
     public long CreatedUnix { get; set; }
     public long? ResolvedUnix { get; set; }
+    /// <summary>How the intent pays: an intent is always a card payment (cash is booked on the order).</summary>
+    public string Method { get; set; } = "Card";
 }
 
 /// <summary>One outbound event awaiting acknowledgement by the cloud.</summary>
@@ -265,6 +293,14 @@ public class Outbox
     public Guid EventId { get; set; }
     public string Json { get; set; } = "";
     public bool Acknowledged { get; set; }
+    /// <summary>
+    /// Set for a delivery operation (the LocalDeliveryOrder id): it is pushed again whenever the delivery changes,
+    /// while Attempts and NextAttemptUnix allow; LastError keeps the last refusal. Null for a sale event.
+    /// </summary>
+    public Guid? ResourceId { get; set; }
+    public int Attempts { get; set; }
+    public long NextAttemptUnix { get; set; }
+    public string? LastError { get; set; }
 }
 
 /// <summary>A group payment claim kept on the hub until the cloud acknowledges it.</summary>
@@ -328,6 +364,8 @@ public class HubState
     /// </summary>
     public string? TerminalGroupJson { get; set; } = "null";
     public Guid? TerminalId { get; set; }
+    /// <summary>The hub's single state row.</summary>
+    public static HubState Current(HubDb db) => db.State.Single();
     /// <summary>
     /// The state document read through HubDb.LoadStateAsync: the branch config, which carries the
     /// address directory ("directory": [{city, street}]) and its DaData key ("directoryToken").

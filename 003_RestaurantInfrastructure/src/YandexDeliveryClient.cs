@@ -4,6 +4,9 @@ public sealed record YandexOfferRequest(
     Guid OrderId,
     YandexDestination Destination);
 
+/// <summary>Books the courier of an offer the Cloud gave for this order.</summary>
+public sealed record YandexDispatchRequest(Guid OrderId, string OfferId);
+
 /// <summary>
 /// Latitude precedes Longitude positionally; no field is validated or range-checked here.
 /// </summary>

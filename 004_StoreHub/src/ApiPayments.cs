@@ -51,15 +51,16 @@ internal static class Payments
 }
 internal static class Sales
 {
-    /// <summary>What a till screen needs: the menu, the signed-in cashier with their open shift, and the recent orders.</summary>
+    /// <summary>What a till screen needs: the menu, the branch's active staff, the signed-in cashier's open shift and the recent orders.</summary>
     public static async Task<IResult> State(HubDb db, HttpContext c)
     {
         var account = (Account)c.Items["account"]!;
         var state = await db.State.AsNoTracking().SingleAsync();
         var shift = await db.Shifts.AsNoTracking().SingleOrDefaultAsync(x => x.CashierId == account.Id && x.ClosedUnix == null);
-        var orders = await db.Orders.AsNoTracking().Where(x => x.Status == "Draft" || x.Status == "Deferred" || shift != null && x.ShiftId == shift.Id)
+        var shiftId = shift?.Id;
+        var orders = await db.Orders.AsNoTracking().Where(x => x.Status == "Draft" || x.Status == "Deferred" || x.ShiftId == shiftId)
             .OrderByDescending(x => x.OpenedUnix).Take(200).ToListAsync();
-        return Results.Ok(new { Menu = System.Text.Json.JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson), Staff = new { account.Id, account.Username, account.Role }, Shift = shift, Orders = orders.Select(Payments.OrderView) });
+        return Results.Ok(new { Menu = System.Text.Json.JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson), Staff = await db.Staff.AsNoTracking().Where(x => x.BranchId == state.BranchId && x.Status == "Active").Select(x => new { x.Id, x.Username, x.DisplayName, x.Role }).ToListAsync(), Shift = shift, Orders = orders.Select(Payments.OrderView) });
     }
     public static void Enqueue(HubDb db, LocalOrder order, Guid tenant, Guid branch, string rrn)
     {

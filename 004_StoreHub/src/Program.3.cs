@@ -49,21 +49,6 @@ b.Services.AddOpenApi();
 b.Services.AddDbContext<HubDb>(o => o.UseSqlite(b.Configuration["ConnectionStrings:Hub"]
     ?? "Data Source=" + Path.Combine(dataDirectory, "hub.db")));
 b.Services.AddSingleton(PluginHost.Load(dataDirectory));
-// Банковский терминал: по умолчанию — симулятор; Arcus2 включается ключами CardPaymentsEnabled и PaymentTerminalMode.
-b.Services.AddSingleton<Restaurant.Devices.IPaymentTerminal>(_ => b.Configuration.GetValue<bool>("CardPaymentsEnabled", false)
-    ? (b.Configuration["PaymentTerminalMode"] ?? "simulator").Trim().ToLowerInvariant() switch
-    {
-        "arcus2" => new Restaurant.Devices.Arcus2PaymentTerminal(new(
-            b.Configuration["Arcus2:Root"] ?? @"C:\Arcus2",
-            b.Configuration["Arcus2:Executable"] ?? "CommandLineTool.exe",
-            b.Configuration["Arcus2:ArgumentsTemplate"] ?? "{operation} {amountMinor}",
-            b.Configuration["Arcus2:OutputFile"] ?? "output_ex.dat",
-            b.Configuration["Arcus2:SlipFile"] ?? "chek.out",
-            b.Configuration.GetValue("Arcus2:TimeoutSeconds", 70),
-            b.Configuration["Arcus2:Encoding"] ?? "windows-1251")),
-        "simulator" => new Restaurant.Devices.SimulatedPaymentTerminal(b.Configuration["TerminalScenario"] ?? "approve"),
-        _ => throw new InvalidOperationException("Unknown PaymentTerminalMode. Configure Sber UPOS through payment types, not legacy mode.")
-    } : new Restaurant.Devices.SimulatedPaymentTerminal());
 b.Services.AddSingleton<Restaurant.Devices.IFiscalRegistrar>(sp => FiscalSetup.Create(b.Configuration, sp.GetRequiredService<HubDb>()));
 b.Services.AddHttpClient<CloudSync>(c =>
 {
@@ -95,46 +80,6 @@ app.MapOpenApi();
 // Content-Disposition is exposed so browser clients can read download file names.
 app.UseCors(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod().WithExposedHeaders("Content-Disposition"));
 app.UseStaticFiles();
-// SessionGuard: всё, кроме входа, проверки живости и описания API, требует токен сеанса кассира этой кассы.
-app.Use(async (c, next) =>
-{
-    // PathString equality ignores case. Only these exact paths skip the guard, plus anything under
-    // /openapi.
-    if (c.Request.Path == "/health" || c.Request.Path == "/auth/login" || c.Request.Path == "/auth/staff-login"
-        || c.Request.Path == "/auth/pin-login" || c.Request.Path == "/auth/cashiers" || c.Request.Path == "/auth/quick"
-        || c.Request.Path.StartsWithSegments("/openapi"))
-    {
-        await next();
-        return;
-    }
-    var db = c.RequestServices.GetRequiredService<HubDb>();
-    string authorization = c.Request.Headers.Authorization.ToString();
-    // Sessions are keyed by the hash of the token, never the token itself. A header without the
-    // "Bearer " prefix is looked up as if no token was sent.
-    var id = Security.Hash(authorization.StartsWith("Bearer ") ? authorization.Substring(7) : "");
-    var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-    // Expired rows are skipped here but not deleted.
-    var session = await db.Sessions.SingleOrDefaultAsync(x => x.Id == id && x.ExpiresUnix > now);
-    if (session is null)
-    {
-        await HubErrors.Reply(c, 401, "SESSION_EXPIRED", "Сеанс сотрудника завершён.",
-            "Выйдите из кассы и войдите снова с именем сотрудника и PIN.").ExecuteAsync(c);
-        return;
-    }
-    var account = await db.Accounts.SingleOrDefaultAsync(x => x.Id == session.AccountId);
-    // The account is re-checked on every request. A cashier whose role, branch or validity changes
-    // after sync is cut off before the 12-hour session ends.
-    if (account is null || account.TenantId != tenant || account.BranchId != branch || account.Role != "Cashier"
-        || account.ValidUntilUnix <= now)
-    {
-        await HubErrors.Reply(c, 403, "ACCESS_REVOKED", "Доступ сотрудника к этой кассе закрыт.",
-            "Попросите администратора проверить сотрудника в разделе «Персонал».").ExecuteAsync(c);
-        return;
-    }
-    // Handlers behind the guard read the signed-in account from here.
-    c.Items["account"] = account;
-    await next();
-});
 app.MapGet("/health", (HubDb db) => Results.Ok(new { ok = true }));
 // PIN-вход и список касс — до перехвата SessionGuard: кассира нет, токена ещё нет
 app.MapPost("/auth/pin-login", async (PinLoginInput? input, HubDb db, HttpContext c) =>
@@ -242,7 +187,6 @@ app.MapGet("/auth/cashiers", async (HubDb db) =>
     return Results.Ok(new { role = first.Role, tenantId = first.TenantId,
         branchId = first.BranchId, username = first.Username });
 });
-app.MapGet("/devices/atol-setup", () => Results.Ok(new { setup = AtolSetupPreference.Read(dataDirectory) }));
 app.MapPost("/deliveries/draft-from-request", async (Restaurant.Domain.DeliveryDraftInput? input, HubDb db, HttpContext c) =>
 {
     // A missing RequestId and Guid.Empty are treated alike.

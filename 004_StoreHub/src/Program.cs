@@ -26,7 +26,8 @@ else
 var builder = WebApplication.CreateBuilder(args);
 // Bounded timeout for the address lookup leg.
 builder.Services.AddHttpClient("delivery-address",
-    client => client.Timeout = TimeSpan.FromSeconds(4));
+    client => { client.Timeout = TimeSpan.FromSeconds(4); client.BaseAddress = new Uri(builder.Configuration["DeliveryAddressUrl"] ?? "https://suggestions.dadata.ru/"); });
+builder.Services.AddSingleton<Handlers>();
 builder.Host.UseWindowsService(o => o.ServiceName = "33StoreHub");
 var dataDirectory = Path.GetFullPath(builder.Configuration["DataDirectory"] ?? AppContext.BaseDirectory);
 Directory.CreateDirectory(dataDirectory);
@@ -132,6 +133,7 @@ app.Use(async (c, next) =>
     try { await next(); }
     finally { gate.Mutex.Release(); }
 });
+app.Use((c, next) => SessionGuard.Check(c, next, tenant, branch));
 app.MapGet("/health", Diagnostics.Health);
 app.MapOpenApi("/openapi/{documentName}.json");
 // --- Local auth for the cashier app (cached from cloud) ---
@@ -491,7 +493,7 @@ app.MapPost("/delivery/drafts", async (DeliveryDraftInput input, HubDb db, HttpC
     // the delivery fee.
     var order = await db.Orders.SingleOrDefaultAsync(x => x.Id == input.OrderId);
     if (order is null) return Results.NotFound();
-    if (order.Status is not ("Open" or "Paid")) return Results.Conflict(new { error = "Заказ закрыт — изменить доставку нельзя" });
+    if (order.Status is not ("Draft" or "Deferred" or "Paid")) return Results.Conflict(new { error = "Заказ закрыт — изменить доставку нельзя" });
     // A held address search must not bind to an order it was not started for —
     // otherwise one guest's address lands on another ticket.
     if (input.AddressSearchId is not null
@@ -502,7 +504,7 @@ app.MapPost("/delivery/drafts", async (DeliveryDraftInput input, HubDb db, HttpC
     var address = input.Address.Trim();
     var street = input.Street?.Trim();
     var delivery = (await db.DeliveryOrders.FirstOrDefaultAsync(x => x.OrderId == input.OrderId))
-        ?? new LocalDeliveryOrder { Id = Guid.NewGuid(), OrderId = input.OrderId };
+        ?? new LocalDeliveryOrder { OrderId = input.OrderId, TenantId = order.TenantId, BranchId = order.BranchId };
     if (delivery.CloudOrderId != default)
         return Results.Conflict(new { error = "Для этого заказа доставка уже назначена. Обновите заказ и начните заново." });
     if (type is not ("Courier" or "Pickup")) return Results.BadRequest(new { error = "Тип получения не распознан — обновите смену" });
@@ -545,7 +547,7 @@ app.MapPost("/delivery/drafts", async (DeliveryDraftInput input, HubDb db, HttpC
             ? selectedLongitude.ToString("0.########", System.Globalization.CultureInfo.InvariantCulture)
             : input.Longitude?.Trim();
     delivery.Phone = (input.Phone ?? order.Customer)?.Trim();
-    delivery.DeferUntilUnix = input.DeferUntilUnix;
+    delivery.DeliverAtUnix = input.DeferUntilUnix;
     if (input.CourierPriceMinor is not null)
     {
         delivery.CourierPriceMinor = null;
@@ -589,7 +591,7 @@ app.MapPost("/delivery/drafts", async (DeliveryDraftInput input, HubDb db, HttpC
     db.DeliveryOrders.Update(delivery);
     await db.SaveChangesAsync();
     return Results.Ok(new { delivery.Id, delivery.OrderId, delivery.DeliveryType, delivery.Address, delivery.Street,
-        delivery.Latitude, delivery.Longitude, delivery.Phone, delivery.DeferUntilUnix });
+        delivery.Latitude, delivery.Longitude, delivery.Phone, DeferUntilUnix = delivery.DeliverAtUnix });
 });
 DeliveryAddresses.Map(app, tenant, branch);
 app.MapPost("/delivery/orders", async (DeliveryOrderInput input, HubDb db) =>
@@ -602,13 +604,13 @@ app.MapPost("/delivery/orders", async (DeliveryOrderInput input, HubDb db) =>
     // The ticket's payment method travels with the Cloud order. Read from the
     // captured payment rows, not the legacy scalar which older finalize paths
     // left NULL. MAX is deterministic if two top-ups carry different methods.
-    var receiptPayments = db.PaymentIntents.Where(x => x.OrderId == input.OrderId && x.Status == "Captured");
+    var receiptPayments = db.PaymentIntents.Where(x => x.OrderId == input.OrderId && x.Status == "Approved");
     var payment = await receiptPayments.AnyAsync()
         ? await receiptPayments.Select(x => x.Method).MaxAsync()
         : (await db.Orders.SingleAsync(x => x.Id == input.OrderId)).PaymentMethod;
     var entry = delivery with { PaymentMethod = payment, Phone = input.Phone ?? delivery.Phone, Comment = input.Comment };
     delivery.Comment = input.Comment;
-    var operation = await db.Outbox.SingleAsync(x => x.ResourceId == delivery.Id);
+    var operation = await db.Outbox.SingleOrDefaultAsync(x => x.ResourceId == delivery.Id) ?? new Outbox { ResourceId = delivery.Id, Json = JsonSerializer.Serialize(entry) };
     operation.Attempts = 0;
     operation.NextAttemptUnix = 0;
     operation.LastError = null;
@@ -621,9 +623,9 @@ app.MapPost("/delivery/orders/{orderId:guid}/status", async (Guid orderId, Deliv
 {
     var delivery = await db.DeliveryOrders.SingleOrDefaultAsync(x => x.OrderId == orderId);
     if (delivery is null) return Results.NotFound();
-    if (!DeliveryState.Transition(delivery.Status, input.Status)) return Results.Conflict(new { error = "Статус доставки уже изменён" });
-    delivery.Status = input.Status;
-    delivery.ClosedAtUnix = input.Status is "Delivered" or "Problem" ? DateTimeOffset.UtcNow.ToUnixTimeSeconds() : null;
+    if (!ValidTransition(delivery.Status, input.ToStatus, delivery.DeliveryType == "Pickup")) return Results.Conflict(new { error = "Статус доставки уже изменён" });
+    delivery.Status = input.ToStatus;
+    delivery.ClosedAtUnix = input.ToStatus is "Delivered" or "Problem" ? DateTimeOffset.UtcNow.ToUnixTimeSeconds() : null;
     var operation = await db.Outbox.SingleAsync(x => x.ResourceId == delivery.Id);
     operation.Attempts = 0;
     operation.NextAttemptUnix = 0;
@@ -635,12 +637,12 @@ app.MapPost("/delivery/orders/{orderId:guid}/status", async (Guid orderId, Deliv
 });
 app.MapPost("/delivery/orders/{orderId:guid}/problem", async (Guid orderId, DeliveryProblemInput input, HubDb db) =>
 {
-    if (string.IsNullOrWhiteSpace(input.Reason)) return Results.BadRequest(new { error = "Укажите причину проблемы" });
+    if (string.IsNullOrWhiteSpace(input.Comment)) return Results.BadRequest(new { error = "Укажите причину проблемы" });
     var delivery = await db.DeliveryOrders.SingleOrDefaultAsync(x => x.OrderId == orderId);
     if (delivery is null) return Results.NotFound();
     if (delivery.Status is "Delivered" or "Problem") return Results.Conflict(new { error = "Доставка уже закрыта" });
     delivery.Status = "Problem";
-    delivery.Comment = input.Reason.Trim();
+    delivery.Comment = input.Comment.Trim();
     delivery.ClosedAtUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
     var operation = await db.Outbox.SingleAsync(x => x.ResourceId == delivery.Id);
     operation.Attempts = 0;

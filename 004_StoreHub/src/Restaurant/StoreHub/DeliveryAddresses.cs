@@ -42,7 +42,7 @@ public static class DeliveryAddresses
     List<AddressSuggestion> online = [];
     if (configured)
     {
-      try { online = await Online(clients.CreateClient("dadata-suggestions"), token, query, city, kind, ct); }
+      try { online = await Online(clients.CreateClient("delivery-address"), token, query, city, kind, ct); }
       catch (Exception ex) when (ex is
         HttpRequestException or
         OperationCanceledException or
@@ -82,7 +82,7 @@ public static class DeliveryAddresses
   });
   public static async Task<List<AddressSuggestion>> Online(HttpClient client, string token, string query, string city, string kind, CancellationToken ct)
   {
-    using HttpRequestMessage request = new(HttpMethod.Post, "https://suggestions.dadata.ru/suggestions/api/4_1/rs/suggest/address");
+    using HttpRequestMessage request = new(HttpMethod.Post, "suggestions/api/4_1/rs/suggest/address");
     request.Headers.Authorization = new("Token", token);
     request.Content = JsonContent.Create(kind == "city"
       ? new { query, count = 10, from_bound = new { value = "city" }, to_bound = new { value = "city" } }
