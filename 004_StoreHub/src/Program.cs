@@ -229,7 +229,7 @@ app.MapPost("/auth/staff-login", async (LoginInput input, HubDb db, HttpContext 
     });
 });
 // Back-compat alias: cashier PIN login (cached account)
-app.MapPost("/auth/pin-login", async (Restaurant.StoreHub.Contracts.PinLoginInput input, HubDb db, HttpContext ctx) =>
+app.MapPost("/auth/pin-login", async (PinLoginInput input, HubDb db, HttpContext ctx) =>
 {
     // Per-account throttle: 5 failures → 5-minute lock.
     var throttleKey = Throttle.Key(input.AccountId);

@@ -5,12 +5,14 @@
 # as a folder named after the manifest's id, "standin.events"; POST /plugins/rescan lists it, POST
 # /plugins/standin.events/allow {"allowed":true} starts it (command "python3 plugin.py" in its folder).
 # Answers: hello -> {"type":"ready"}, ping -> {"type":"pong"}, event -> {"type":"log","message":"event <name> ..."};
-# stop (or the end of stdin) -> exit 0. Every message it is sent is appended, as read, to received.jsonl in its folder;
+# stop (or the end of stdin) -> exit 0. Every message it is sent is appended, as read, to received.jsonl in its folder
+# (and its process id is written to standin.pid there at start);
 # a line that is not JSON goes to stderr (the hub keeps the tail of stderr for the exit message).
 import json, os, sys
 
 sys.stdin.reconfigure(encoding="utf-8"); sys.stdout.reconfigure(encoding="utf-8")
 here = os.path.dirname(os.path.abspath(__file__))
+with open(os.path.join(here, "standin.pid"), "w") as pid: pid.write(str(os.getpid()))
 
 def say(message):
     sys.stdout.write(json.dumps(message, ensure_ascii=False) + "\n"); sys.stdout.flush()

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
@@ -53,5 +54,7 @@ public sealed class PluginRoutesTests(HubApp hub) : IClassFixture<HubApp>
         Assert.Equal(("stopped", false), (stopped.GetProperty("state").GetString(), stopped.GetProperty("allowed").GetBoolean()));
         Assert.EndsWith("""{"type":"stop"}""" + "\n", await Until(Received, r => r.Contains("\"stop\"")));
         Assert.Equal("stopped", await State());
+        try { using var process = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(folder, "standin.pid")))); Assert.True(process.WaitForExit(5000)); }
+        catch (ArgumentException) { } // already gone
     }
 }

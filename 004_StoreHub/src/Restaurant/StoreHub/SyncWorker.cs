@@ -40,6 +40,7 @@ public partial class SyncWorker(IServiceScopeFactory scopes, IHttpClientFactory 
         try
         {
             var cloud = clients.CreateClient("cloud");
+            var before = await db.Devices.AsNoTracking().Select(x => x.Id).ToListAsync(ct);
             var pulled = await cloud.GetFromJsonAsync<CloudSnapshot>("/sync/snapshot", Web, ct) ?? throw new InvalidDataException("пустой ответ");
             var known = await db.MenuImages.AsNoTracking().Select(x => new { x.DishId, x.Hash }).ToListAsync(ct);
             var images = new List<MenuImage>();
@@ -56,10 +57,12 @@ public partial class SyncWorker(IServiceScopeFactory scopes, IHttpClientFactory 
                 await Upsert(db, images, x => x.DishId, ct);
                 await Upsert(db, pulled.Accounts, x => x.Id, ct);
                 await Upsert(db, pulled.Staff, x => x.Id, ct);
+                // Devices follow the Cloud, except for what the till added, changed or removed while the pull was on its way.
                 var devices = await db.Devices.ToListAsync(ct);
-                db.Devices.RemoveRange(devices.Where(x => pulled.Devices.All(d => d.Id != x.Id)));
+                db.Devices.RemoveRange(devices.Where(x => before.Contains(x.Id) && pulled.Devices.All(d => d.Id != x.Id)));
                 foreach (var d in pulled.Devices)
-                    if (devices.FirstOrDefault(x => x.Id == d.Id) is { } local) Copy(local, d); else db.Devices.Add(Copy(new Device { Id = d.Id }, d));
+                    if (devices.FirstOrDefault(x => x.Id == d.Id) is { } local) { if (d.Revision >= local.Revision) Copy(local, d); }
+                    else if (!before.Contains(d.Id)) db.Devices.Add(Copy(new Device { Id = d.Id }, d));
                 await db.SaveChangesAsync(ct);
             });
             await PushAsync(db, cloud, gate, ct);
