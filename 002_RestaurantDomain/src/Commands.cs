@@ -42,7 +42,7 @@ public record DeliveryDetailsInput(
 /// The delivery fields a till stages on an order before payment (POST /delivery/drafts): Courier or Pickup, the
 /// address as typed or picked (Street and the resolved coordinates come from a suggestion), and the courier hand-off.
 /// </summary>
-public record DeliveryDraftInput(Guid CommandId, Guid OrderId = default, string DeliveryType = "", string Address = "",
+public record DeliveryDraftInput(Guid CommandId, Guid OrderId, string DeliveryType = "", string Address = "",
     string? Street = null, string? AddressSearchId = null, string? Latitude = null, string? Longitude = null,
     double? ResolvedLatitude = null, double? ResolvedLongitude = null, string? Phone = null, string? PickupPoint = null,
     long? DeferUntilUnix = null, long? CourierPriceMinor = null, string? CourierDispatchId = null, string? CourierPickupCode = null,

@@ -546,7 +546,7 @@ app.MapPost("/delivery/drafts", async (DeliveryDraftInput input, HubDb db, HttpC
         : input.ResolvedLongitude is { } selectedLongitude
             ? selectedLongitude.ToString("0.########", System.Globalization.CultureInfo.InvariantCulture)
             : input.Longitude?.Trim();
-    delivery.Phone = (input.Phone ?? order.Customer)?.Trim();
+    delivery.Phone = (input.Phone ?? order.Customer)?.Trim() ?? "";
     delivery.DeliverAtUnix = input.DeferUntilUnix;
     if (input.CourierPriceMinor is not null)
     {

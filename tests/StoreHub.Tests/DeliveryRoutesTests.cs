@@ -184,15 +184,18 @@ public sealed class DeliveryCloudTests : IAsyncLifetime
         var db = scope.ServiceProvider.GetRequiredService<HubDb>();
         for (var i = 0; i < 100 && !db.State.AsNoTracking().Single().MenuJson.Contains(Borsch.ToString()); i++) await Task.Delay(100);
         await http.PostAsJsonAsync("/shifts/open", new ShiftInput(Guid.NewGuid()));
-        async Task<Guid> Order(string type, bool pay)
+        async Task<Guid> Order(string type)
         {
             var id = (await (await http.PostAsJsonAsync("/orders", new OrderInput(Guid.NewGuid(), [new LineInput(Borsch, 1)]))).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
-            (await http.PostAsJsonAsync("/delivery/drafts", new { orderId = id, deliveryType = type, address = "Москва, ул Арбат, д 10", street = "ул Арбат" }))is var d && !d.IsSuccessStatusCode ? throw new Exception(await d.Content.ReadAsStringAsync()) : 0;
-            if (pay) (await http.PostAsJsonAsync($"/orders/{id}/cash", new CashInput(Guid.NewGuid(), 35000))).EnsureSuccessStatusCode();
+            (await http.PostAsJsonAsync("/delivery/drafts", new { orderId = id, deliveryType = type, address = "Москва, ул Арбат, д 10", street = "ул Арбат" })).EnsureSuccessStatusCode();
             return id;
         }
+        Task Pass() => Restaurant.StoreHub.SyncWorker.RunOnceAsync(db, hub.Services.GetRequiredService<IHttpClientFactory>(), hub.Services.GetRequiredService<Restaurant.StoreHub.WriteGate>(), default);
         YandexOfferRequest Offer(Guid order) => new(order, new("Анна", "+79000000001", "ул Арбат, д 10", "Москва", 55.7513, 37.595));
-        var (courier, pickup, unpaid) = (await Order("Courier", true), await Order("Pickup", true), await Order("Courier", false));
+        var (courier, pickup, unpaid) = (await Order("Courier"), await Order("Pickup"), await Order("Courier"));
+        await Pass(); // the terminal group of the seed shares the orders before they are paid
+        foreach (var id in new[] { courier, pickup })
+            (await http.PostAsJsonAsync($"/orders/{id}/cash", new CashInput(Guid.NewGuid(), 35000, Guid.Parse("cf100000-0000-0000-0000-000000000001"), 1))).EnsureSuccessStatusCode();
         Assert.Equal([HttpStatusCode.Conflict, HttpStatusCode.Conflict, HttpStatusCode.NotFound], await Task.WhenAll(new[] { pickup, unpaid, Guid.NewGuid() }
             .Select(async x => (await http.PostAsJsonAsync("/delivery/yandex/offers", Offer(x))).StatusCode)));
         var offer = (await (await http.PostAsJsonAsync("/delivery/yandex/offers", Offer(courier))).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("offers")[0];
@@ -201,8 +204,8 @@ public sealed class DeliveryCloudTests : IAsyncLifetime
         Assert.Equal("accepted", (await http.GetFromJsonAsync<JsonElement>($"/delivery/yandex/{courier}")).GetProperty("status").GetString());
         Assert.Single((await http.GetFromJsonAsync<JsonElement>("/delivery/yandex")).EnumerateArray());
 
-        (await http.PostAsJsonAsync("/delivery/orders", new { orderId = courier })).EnsureSuccessStatusCode();
-        await Restaurant.StoreHub.SyncWorker.RunOnceAsync(db, hub.Services.GetRequiredService<IHttpClientFactory>(), hub.Services.GetRequiredService<Restaurant.StoreHub.WriteGate>(), default);
+        (await http.PostAsJsonAsync("/delivery/orders", new { orderId = courier, comment = "" })).EnsureSuccessStatusCode();
+        await Pass();
         var sent = Assert.Single(cloud.Services.GetRequiredService<Restaurant.CloudStandIn.CloudStore>().Deliveries.Values);
         Assert.Equal((courier.ToString(), "Cash"), (sent["OrderId"]!.ToString(), sent["PaymentMethod"]!.ToString()));
         Assert.Equal(HttpStatusCode.Conflict, (await http.PostAsJsonAsync("/delivery/drafts", new { orderId = courier, deliveryType = "Courier", address = "x", street = "y" })).StatusCode);

@@ -62,7 +62,7 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.Equal(("", Terminal), (state.SyncError, state.TerminalId));
         var menu = JsonSerializer.Deserialize<MenuSnapshot>(state.MenuJson)!;
         Assert.Equal(4, menu.Dishes.Count); Assert.Contains(menu.Dishes, d => d.Unit == "kg");
-        Assert.Contains("\"groupId\"", state.TerminalGroupJson);
+        Assert.Equal("null", state.TerminalGroupJson);
         Assert.Equal("simulator", PaymentTypes.Read(state.PaymentTypesJson)[1].Provider);
         Assert.Equal(["anna", "test-cashier"], await hub.Read(db => db.Accounts.Select(x => x.Username).OrderBy(x => x).ToListAsync()));
         Assert.Equal(3, await hub.Read(db => db.Staff.CountAsync()));
@@ -80,6 +80,12 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.Equal([1L, 2L], Store.Sales.Select(x => x.Sequence));
         Assert.True(await hub.Read(db => db.Outbox.AllAsync(x => x.Acknowledged)));
         Assert.Equal("", (await hub.Read(db => db.State.SingleAsync())).SyncError);
+
+        // The launcher hears of a release newer than the running version once a pass has pulled it.
+        Store.Releases.Add(new UpdateRelease { Version = "99.0.0", Platform = System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier });
+        await hub.Pass();
+        var pending = (await hub.CreateClient().GetFromJsonAsync<JsonElement>("/updates/status")).GetProperty("pending");
+        Assert.Equal(("available", "99.0.0"), (pending.GetProperty("outcome").GetString(), pending.GetProperty("version").GetString()));
     }
 
     [Fact]
@@ -134,6 +140,7 @@ public sealed class SyncTests : IAsyncLifetime
     [Fact]
     public async Task Shared_orders_are_pushed_claimed_and_refreshed_from_the_group()
     {
+        Store.Terminals[0].GroupId = Store.Groups[0].Id;
         using var hub = new Hub(Url);
         await hub.Synced();
         var (shift, order) = (Guid.NewGuid(), Guid.NewGuid());

@@ -66,8 +66,7 @@ public partial class SyncWorker(IServiceScopeFactory scopes, IHttpClientFactory 
                 await db.SaveChangesAsync(ct);
             });
             await PushAsync(db, cloud, gate, ct);
-            using (var update = await cloud.GetAsync($"/sync/updates?platform={System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier}", ct))
-                Latest = update.StatusCode == HttpStatusCode.OK ? await update.Content.ReadFromJsonAsync<UpdateManifest>(Web, ct) : null;
+            await PullUpdate(cloud, ct);
             await Updates.Report(cloud, ct);
         }
         catch (Exception e) when (!ct.IsCancellationRequested) { error = "Нет синхронизации с облаком: " + e.Message; }
@@ -146,13 +145,15 @@ public partial class SyncWorker(IServiceScopeFactory scopes, IHttpClientFactory 
     /// </summary>
     public static object? ReportUpdateStatus(IHttpClientFactory clients)
     {
-        _ = Task.Run(async () =>
-        {
-            using var update = await clients.CreateClient("cloud").GetAsync($"/sync/updates?platform={System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier}");
-            Latest = update.StatusCode == HttpStatusCode.OK ? await update.Content.ReadFromJsonAsync<UpdateManifest>(Web) : null;
-        }).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+        _ = Task.Run(() => PullUpdate(clients.CreateClient("cloud"), default)).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         return Latest is { } m && Updates.Running is { } run && Program.IsNewerVersion(m.Version, run.Version)
             ? new { outcome = "available", m.Version, m.Mandatory, m.PackageUrl, m.Sha256, m.Signature, m.SizeBytes } : null;
+    }
+
+    static async Task PullUpdate(HttpClient cloud, CancellationToken ct)
+    {
+        using var update = await cloud.GetAsync($"/sync/updates?platform={System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier}", ct);
+        Latest = update.StatusCode == HttpStatusCode.OK ? await update.Content.ReadFromJsonAsync<UpdateManifest>(Web, ct) : null;
     }
 
     static async Task<string> Send(HttpClient cloud, HttpMethod method, string path, HttpContent body, CancellationToken ct)
