@@ -38,15 +38,8 @@ public sealed class Arcus2PaymentTerminal(Arcus2Options options) : IPaymentTermi
         foreach (var arg in options.ArgumentsTemplate.Replace("{operation}", operation)
                      .Replace("{amountMinor}", amountMinor.ToString()).Split(' ', StringSplitOptions.RemoveEmptyEntries))
             start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(TimeSpan.FromSeconds(options.TimeoutSeconds));
-        try { await process.WaitForExitAsync(timeout.Token); }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(true); } catch (InvalidOperationException) { }
+        if (!await BankProgram.RunAsync(start, options.TimeoutSeconds, ct))
             return new(PaymentOutcome.Unknown, "992", null, null, "ТЕРМИНАЛ НЕ ОТВЕТИЛ ВОВРЕМЯ\nТРЕБУЕТСЯ СВЕРКА ИТОГОВ");
-        }
         var text = File.Exists(slip) ? File.ReadAllText(slip, encoding) : "";
         var lines = File.Exists(output) ? File.ReadAllLines(output, encoding).Select(x => x.Trim()).ToArray() : [];
         string? Line(int i) => lines.Length > i && lines[i] != "" ? lines[i] : null;
@@ -54,5 +47,22 @@ public sealed class Arcus2PaymentTerminal(Arcus2Options options) : IPaymentTermi
         return code.TrimStart('0') == ""
             ? new(PaymentOutcome.Approved, code, Line(3), Line(2), text)
             : new(PaymentOutcome.Declined, code, null, null, text == "" ? $"ОТКАЗ\n{code} {Line(1)}" : text);
+    }
+}
+
+/// <summary>Runs a bank's program and waits for it; false when it did not end in time (it is then killed).</summary>
+internal static class BankProgram
+{
+    public static async Task<bool> RunAsync(ProcessStartInfo start, int timeoutSeconds, CancellationToken ct)
+    {
+        using var process = Process.Start(start)!;
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
+        try { await process.WaitForExitAsync(timeout.Token); return true; }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(true); } catch (InvalidOperationException) { }
+            return false;
+        }
     }
 }

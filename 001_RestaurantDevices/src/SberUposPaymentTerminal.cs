@@ -38,15 +38,8 @@ public sealed class SberUposPaymentTerminal(SberUposOptions options) : IPaymentT
         File.Delete(answer); File.Delete(slip);
         var start = new ProcessStartInfo(Program) { WorkingDirectory = options.Root, UseShellExecute = false, CreateNoWindow = true };
         start.ArgumentList.Add("1"); start.ArgumentList.Add(request.AmountMinor.ToString());
-        using var process = Process.Start(start)!;
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(TimeSpan.FromSeconds(options.TimeoutSeconds));
-        try { await process.WaitForExitAsync(timeout.Token); }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(true); } catch (InvalidOperationException) { }
+        if (!await BankProgram.RunAsync(start, options.TimeoutSeconds, ct))
             return new(PaymentOutcome.Unknown, "timeout", null, null, "Программа банка не ответила вовремя. Проверьте операцию по чеку терминала.");
-        }
         // No answer after the program ended: the card may still have been charged.
         if (!File.Exists(answer)) return new(PaymentOutcome.Unknown, "no-answer", null, null, "Программа банка не записала ответ. Проверьте операцию по чеку терминала.");
         var cp1251 = CodePagesEncodingProvider.Instance.GetEncoding(1251)!;
