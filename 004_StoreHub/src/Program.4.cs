@@ -55,7 +55,7 @@ private static async Task<IResult> CloseShiftAsync(HubDb db, Guid id, CloseShift
     var shift = await db.Shifts.FindAsync(id);
     if (shift == null) return Results.NotFound();
     var account = (Account)c.Items["account"]!;
-    if (shift.CashierId != account.Id) return Results.Forbid();
+    if (shift.CashierId != account.Id) return Results.StatusCode(403);
     var drafts = await db.Orders.Where(x => x.ShiftId == id && x.Status == "Draft").ToListAsync();
     var draftIds = drafts.Select(d => d.Id).ToList();
     if (input!.CancelDraft)

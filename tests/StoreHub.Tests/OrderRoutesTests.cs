@@ -203,6 +203,12 @@ public sealed class OrderRoutesTests(HubApp hub) : IClassFixture<HubApp>
         var http = await Till();
         var order = await Order(http);
         var shift = order.GetProperty("shiftId");
+        // Another cashier may not close this shift.
+        var other = new Account { Id = Guid.NewGuid(), TenantId = Security.TenantA, BranchId = Security.BranchA, Username = "other-cashier", Role = "Cashier", PasswordHash = Security.Password("9999") };
+        await hub.Db(db => db.Accounts.Add(other));
+        var stranger = hub.CreateClient();
+        stranger.DefaultRequestHeaders.Authorization = new("Bearer", await SignIn.Token(stranger, "/auth/pin-login", new { accountId = other.Id, password = "9999" }));
+        Assert.Equal(HttpStatusCode.Forbidden, (await stranger.PostAsJsonAsync($"/shifts/{shift}/close", new CloseShiftInput(true))).StatusCode);
         var refused = await Json(await http.PostAsJsonAsync($"/shifts/{shift}/close", new CloseShiftInput(true)), HttpStatusCode.Conflict);
         Assert.Contains("заказы", refused.GetProperty("error").GetString());
         // Deferred orders need an explicit carry-over; an unconfirmed card payment blocks until resolved.
