@@ -610,7 +610,8 @@ app.MapPost("/delivery/orders", async (DeliveryOrderInput input, HubDb db) =>
         : (await db.Orders.SingleAsync(x => x.Id == input.OrderId)).PaymentMethod;
     var entry = delivery with { PaymentMethod = payment, Phone = input.Phone ?? delivery.Phone, Comment = input.Comment };
     delivery.Comment = input.Comment;
-    var operation = await db.Outbox.SingleOrDefaultAsync(x => x.ResourceId == delivery.Id) ?? new Outbox { ResourceId = delivery.Id, Json = JsonSerializer.Serialize(entry) };
+    var operation = await db.Outbox.SingleOrDefaultAsync(x => x.ResourceId == delivery.Id) ?? new Outbox { ResourceId = delivery.Id };
+    operation.Json = JsonSerializer.Serialize(entry);
     operation.Attempts = 0;
     operation.NextAttemptUnix = 0;
     operation.LastError = null;

@@ -104,6 +104,9 @@ public class DeliveryRoutesTests(HubApp hub) : IClassFixture<HubApp>
         var id = entry.GetProperty("id").GetGuid();
         var queued = JsonSerializer.Deserialize<LocalDeliveryOrder>(Db(db => db.Outbox.Single(x => x.ResourceId == id)).Json)!;
         Assert.Equal((order, "Cash", "Домофон 12", "+7 900 000-00-01"), (queued.OrderId, queued.PaymentMethod, queued.Comment, queued.Phone));
+        // A second commit queues what it sends, not what the first one did.
+        await Ok(await http.PostAsJsonAsync("/delivery/orders", new { orderId = order, phone = "+7 900 000-00-02", comment = "Домофон 12" }));
+        Assert.Equal("+7 900 000-00-02", JsonSerializer.Deserialize<LocalDeliveryOrder>(Db(db => db.Outbox.Single(x => x.ResourceId == id)).Json)!.Phone);
         Assert.Equal(HttpStatusCode.NotFound, (await http.PostAsJsonAsync("/delivery/orders", new { orderId = Guid.NewGuid() })).StatusCode);
     }
 
@@ -182,7 +185,7 @@ public sealed class DeliveryCloudTests : IAsyncLifetime
         var http = await hub.SignedInClient();
         using var scope = hub.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<HubDb>();
-        for (var i = 0; i < 100 && !db.State.AsNoTracking().Single().MenuJson.Contains(Borsch.ToString()); i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && db.State.AsNoTracking().Single().LastSyncUnix == 0; i++) await Task.Delay(100); // the first pass has ended
         await http.PostAsJsonAsync("/shifts/open", new ShiftInput(Guid.NewGuid()));
         async Task<Guid> Order(string type)
         {
@@ -193,7 +196,6 @@ public sealed class DeliveryCloudTests : IAsyncLifetime
         Task Pass() => Restaurant.StoreHub.SyncWorker.RunOnceAsync(db, hub.Services.GetRequiredService<IHttpClientFactory>(), hub.Services.GetRequiredService<Restaurant.StoreHub.WriteGate>(), default);
         YandexOfferRequest Offer(Guid order) => new(order, new("Анна", "+79000000001", "ул Арбат, д 10", "Москва", 55.7513, 37.595));
         var (courier, pickup, unpaid) = (await Order("Courier"), await Order("Pickup"), await Order("Courier"));
-        await Pass(); // the terminal group of the seed shares the orders before they are paid
         foreach (var id in new[] { courier, pickup })
             (await http.PostAsJsonAsync($"/orders/{id}/cash", new CashInput(Guid.NewGuid(), 35000, Guid.Parse("cf100000-0000-0000-0000-000000000001"), 1))).EnsureSuccessStatusCode();
         Assert.Equal([HttpStatusCode.Conflict, HttpStatusCode.Conflict, HttpStatusCode.NotFound], await Task.WhenAll(new[] { pickup, unpaid, Guid.NewGuid() }

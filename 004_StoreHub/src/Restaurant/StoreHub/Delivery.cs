@@ -14,7 +14,7 @@ public partial class Program
     /// <summary>What the route handlers keep between requests (a singleton): the address search each till has open.</summary>
     internal sealed class Handlers { public ConcurrentDictionary<string, AddressSearch> AddressSearches { get; } = new(); }
     internal static Handlers HandlerState(HttpContext http) => http.RequestServices.GetRequiredService<Handlers>();
-    /// <summary>The till a request comes from: its signed-in session (the hash of its bearer token).</summary>
+    /// <summary>The till a request comes from: its signed-in session (the hash of its Authorization header).</summary>
     internal static string TillIdentity(HttpContext http) => Security.Hash(http.Request.Headers.Authorization.ToString());
     /// <summary>Inside the bounds of Moscow (New Moscow and Zelenograd included).</summary>
     internal static bool IsLikelyMoscow(double latitude, double longitude) => latitude is >= 55.14 and <= 56.02 && longitude is >= 36.80 and <= 37.97;
@@ -66,7 +66,7 @@ namespace Restaurant.StoreHub
     /// <summary>The Outbox as the Cloud sync queue.</summary>
     public static class SyncQueue
     {
-        /// <summary>Makes every waiting delivery operation of this tenant due now, so those behind a failed push go with the one just queued.</summary>
+        /// <summary>Makes every waiting delivery operation of this tenant due now (those with tries left), so those behind a failed push go with the one just queued.</summary>
         public static Task<int> UseOperationsEntrySqlAsync(this DbSet<Outbox> queue, Guid tenant) =>
             queue.GetService<ICurrentDbContext>().Context.Database.ExecuteSqlAsync(
                 $"UPDATE Outbox SET NextAttemptUnix = 0 WHERE ResourceId IS NOT NULL AND Acknowledged = 0 AND json_extract(Json, '$.TenantId') = {tenant.ToString()}");
