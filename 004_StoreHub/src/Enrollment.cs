@@ -35,7 +35,7 @@ static class Enrollment
             var result = JsonSerializer.Deserialize<EnrollmentResponse>(raw, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new EnrollmentException("ENROLL_EMPTY_RESPONSE", "Сервер Dorravo вернул пустой ответ.", "Создайте новый код и повторите подключение.");
             // TerminalKey comes from Security.Token() on this machine, not from the cloud
             // response. A trailing slash is trimmed from the cloud URL.
-            var data = new HubEnrollment(result.TenantId.ToString(), result.BranchId.ToString(), result.HubKey, cloud.TrimEnd('/'), Security.Token(), result.BranchId.ToString(), result.TerminalId);
+            var data = new HubEnrollment(result.TenantId.ToString(), result.BranchId.ToString(), result.HubKey, cloud.TrimEnd('/'), Security.Token(), result.BranchId.ToString());
             var p = Path.GetFullPath(output); Directory.CreateDirectory(Path.GetDirectoryName(p)!);
             // Any existing file at this path is overwritten.
             File.WriteAllText(p, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
@@ -64,6 +64,6 @@ static class Enrollment
     sealed class EnrollmentException(string code, string message, string action) : Exception(message) { public string Code { get; } = code; public string Action { get; } = action; }
 }
 /// <summary>The enrolment file; HubKey is the Bearer token the hub sends to the Cloud.</summary>
-public sealed record HubEnrollment(string TenantId, string BranchId, string HubKey, string CloudUrl, string TerminalKey, string? WorkspaceBranchId = null, Guid? HubId = null) { public string HubToken => HubKey; }
+public sealed record HubEnrollment(string TenantId, string BranchId, string HubKey, string CloudUrl, string TerminalKey, string? WorkspaceBranchId = null) { public string HubToken => HubKey; }
 public sealed record EnrollmentResponse(Guid TerminalId, Guid TenantId, Guid BranchId, string HubKey);
 public sealed record UpdateManifest(string Version, string Channel, string Platform, string PackageUrl, string Sha256, string Signature, long SizeBytes, bool Mandatory, long CreatedUnix);

@@ -39,21 +39,9 @@ public sealed class DeviceRoutesTests(DeviceHub hub) : IClassFixture<DeviceHub>,
         new ConfigurationBuilder().AddInMemoryCollection(pairs.Select(p => KeyValuePair.Create(p.Key, (string?)p.Value))).Build();
     static string Repo([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
-    async Task<HttpClient> Cashier()
-    {
-        var http = hub.CreateClient();
-        var cashiers = await http.GetFromJsonAsync<JsonElement>("/auth/cashiers");
-        var id = cashiers.EnumerateArray().First(x => x.GetProperty("username").GetString() == "test-cashier").GetProperty("id").GetGuid();
-        var login = await (await http.PostAsJsonAsync("/auth/pin-login", new { accountId = id, password = HubApp.Pin })).Content.ReadFromJsonAsync<JsonElement>();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("token").GetString());
-        return http;
-    }
-
     Device Store(Device device)
     {
-        using var scope = hub.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<HubDb>();
-        db.Devices.Add(device); db.SaveChanges();
+        hub.Db(db => db.Devices.Add(device)).GetAwaiter().GetResult();
         return device;
     }
 
@@ -66,7 +54,7 @@ public sealed class DeviceRoutesTests(DeviceHub hub) : IClassFixture<DeviceHub>,
     [Fact]
     public async Task Lists_answer()
     {
-        var http = await Cashier();
+        var http = await hub.SignedInClient();
         var shared = Store(new Device { Id = Guid.NewGuid(), Name = "Кухня" });
         Store(new Device { Id = Guid.NewGuid(), Name = "Чужая касса", TerminalId = Guid.NewGuid() });
         var devices = await http.GetFromJsonAsync<JsonElement>("/devices");
@@ -88,7 +76,7 @@ public sealed class DeviceRoutesTests(DeviceHub hub) : IClassFixture<DeviceHub>,
     [Fact]
     public async Task Terminal_discovery_finds_the_bank_program_and_the_comport_fix_rewrites_its_ini()
     {
-        var http = await Cashier();
+        var http = await hub.SignedInClient();
         var found = await http.GetFromJsonAsync<JsonElement>("/devices/terminal-discovery");
         var software = found.GetProperty("software").EnumerateArray().Single();
         Assert.Equal(("sber-upos", hub.Bank, "COM5"), (software.GetProperty("kind").GetString(), software.GetProperty("folder").GetString(), software.GetProperty("configuredPort").GetString()));
@@ -106,7 +94,7 @@ public sealed class DeviceRoutesTests(DeviceHub hub) : IClassFixture<DeviceHub>,
     [Fact]
     public async Task Network_printer_passes_its_check_and_prints_the_test_ticket_a_disabled_one_is_refused()
     {
-        var http = await Cashier();
+        var http = await hub.SignedInClient();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var printer = Store(new Device { Id = Guid.NewGuid(), Name = "Кухня XP-80", Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, Columns = 32 });
@@ -166,8 +154,9 @@ public sealed class DeviceRoutesTests(DeviceHub hub) : IClassFixture<DeviceHub>,
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { typeof(Program).Assembly.Location, "--atol-probe", "--port", "com3" } };
         using var process = Process.Start(start)!;
-        var json = JsonSerializer.Deserialize<JsonElement>(process.StandardOutput.ReadToEnd());
-        process.WaitForExit();
+        var output = process.StandardOutput.ReadToEndAsync();
+        Assert.True(process.WaitForExit(60_000), "--atol-probe did not end");
+        var json = JsonSerializer.Deserialize<JsonElement>(output.Result);
         Assert.Equal((0, AtolProbe.Source, "COM3", false), (process.ExitCode, json.GetProperty("source").GetString(), json.GetProperty("port").GetString(), json.GetProperty("connected").GetBoolean()));
     }
 }

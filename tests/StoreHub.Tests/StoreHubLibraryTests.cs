@@ -15,6 +15,7 @@ using Restaurant.StoreHub;
 namespace StoreHub.Tests;
 
 /// <summary>The StoreHub library classes on a real SQLite hub database in a temp folder.</summary>
+[Collection("hub")] // HubErrors.DirectoryPath is static, and every hub start sets it
 public sealed class StoreHubLibraryTests : IDisposable
 {
     static readonly Guid Tenant = Guid.NewGuid(), Branch = Guid.NewGuid(), Till = Guid.NewGuid();
@@ -24,7 +25,7 @@ public sealed class StoreHubLibraryTests : IDisposable
     HubDb Db(Action<HubState>? state = null)
     {
         var db = new HubDb(new DbContextOptionsBuilder<HubDb>().UseSqlite($"Data Source={Path.Combine(dir, "hub.db")}").Options);
-        db.Database.EnsureCreated();
+        db.Database.Migrate();
         var row = new HubState { TenantId = Tenant, BranchId = Branch, TerminalId = Till };
         state?.Invoke(row);
         db.State.Add(row); db.SaveChanges();
